@@ -16,7 +16,7 @@ public static class ClickThroughSignal
   /// The match is case-insensitive, so "off" also disables click-through.
   /// </summary>
   public static bool IsClickThrough() =>
-    AtomicFile.TryReadAllText(CrystalPaths.ClickThroughSignal, maxRetries: 3, initialDelayMs: 15)
+    AtomicFile.TryReadAllText(CrystalPaths.ClickThroughSignal, attempts: 3, retryMs: 15)
       ?.Trim().Equals("OFF", StringComparison.OrdinalIgnoreCase) != true;   // Nothing/null/i/o ⇒ ON
 
   public static bool IsDragMode() => !IsClickThrough();

@@ -12,6 +12,8 @@ namespace QuateRen.Core
         bool? ZeroRpm,
         string? ControlMode = null);
 
+    public sealed record GpuFanPoint(int Temperature, int Percent);
+
     public sealed record GpuFanLimits(
         int Minimum,
         int Maximum,

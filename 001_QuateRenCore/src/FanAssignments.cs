@@ -96,7 +96,7 @@ public static class FanAssignments
                             + " group has mixed speed settings. Choose one group mode first.");
                     var spec = Retarget(selected, edit.Role);
                     fans![c.SourceName] = spec;
-                    BenchmarkFanCommands.Revoke(root, c.SourceName);
+                    BenchmarkFanCommands.Revoke(root, [c.SourceName]);
                     // A reassignment counts as a cooling change only when the spec differs. A fan
                     // at fixed 50 joining a group at fixed 50 leaves changed false.
                     changed |= !JsonNode.DeepEquals(spec, originalSpecs![c.SourceName]);

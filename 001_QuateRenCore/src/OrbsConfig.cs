@@ -215,3 +215,10 @@ public sealed class OrbsConfig
     public double Threshold(string key, double fallback) =>
         AlertThresholds is not null && AlertThresholds.TryGetValue(key, out var v) ? v : fallback;
 }
+
+/// <summary>The temperature band, in °C, over which an orb's pulse ramps from calm to urgent.</summary>
+public sealed record TemperaturePulseRange
+{
+    [JsonPropertyName("low")] public double Low { get; set; }
+    [JsonPropertyName("high")] public double High { get; set; }
+}

@@ -589,3 +589,10 @@ public static class SensorSnapshotAcceptance
     private static SnapshotAcceptance Reject(string reason)
         => new(false, reason);
 }
+
+/// <summary>The freshness and clock-skew bounds shared by every reader of the sensor snapshot.</summary>
+public static class SensorSnapshotTiming
+{
+    public static readonly TimeSpan RuntimeFreshnessLimit = TimeSpan.FromSeconds(10);
+    public static readonly TimeSpan MaximumFutureSkew = TimeSpan.FromSeconds(2);
+}

@@ -253,3 +253,6 @@ public enum UpdateStatus
     UpdateAvailable,
     Unreachable
 }
+
+/// <summary>What the latest release check saw; Reached is false when the site could not be read.</summary>
+public readonly record struct UpdateProbe(bool Reached, string LatestVersion, string? DownloadUrl);

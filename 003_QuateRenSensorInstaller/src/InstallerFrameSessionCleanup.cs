@@ -192,12 +192,12 @@ internal sealed class InstallerFrameSessionCleanup : IDisposable
         }
     }
 
-    internal static void CleanupPinned(Session[] sessions, bool exited, bool pidAbsent,
+    internal static void CleanupPinned(Session[] sessions, bool forceShutdown, bool explicitShutdownCompletedCleanly,
         Func<string, Session?> query, Action<Session> stop, Action<string> report)
     {
         // Both conditions must hold for every owner: all pinned processes exited and none of their
         // PIDs is currently in use.
-        if (!exited || !pidAbsent)
+        if (!forceShutdown || !explicitShutdownCompletedCleanly)
             throw new InvalidOperationException("Old frame-session owner is alive or PID was reused; cleanup refused.");
         // A first pass checks all sessions before any stop, so a mismatch leaves every session
         // untouched.

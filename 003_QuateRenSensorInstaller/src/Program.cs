@@ -142,3 +142,15 @@ internal interface ITaskFolder
 
     void SetSecurityDescriptor([MarshalAs(UnmanagedType.BStr)] string sddl, int flags);
 }
+
+/// <summary>TASK_LOGON_TYPE: how Task Scheduler logs a registered task on.</summary>
+internal enum TaskLogonType
+{
+    None = 0,
+    Password = 1,
+    S4U = 2,
+    InteractiveToken = 3,
+    Group = 4,
+    ServiceAccount = 5,
+    InteractiveTokenOrPassword = 6,
+}

@@ -124,3 +124,11 @@ internal sealed class SensorStoreRecoveryException : Exception
     /// </summary>
     public string? BackupPath { get; }
 }
+
+/// <summary>What guarded disposition found at the sensor-store root before any recovery.</summary>
+internal enum SensorStoreRootDisposition
+{
+    Healthy,
+    NeedsReview,
+    BlockedForReview,
+}

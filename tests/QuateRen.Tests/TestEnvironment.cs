@@ -1,0 +1,17 @@
+using System.Runtime.CompilerServices;
+
+namespace QuateRen.Tests;
+
+/// <summary>Points CrystalPaths at a throw-away root and runtime before any test touches them.</summary>
+internal static class TestEnvironment
+{
+    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "quateren-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "runtime"));
+        Environment.SetEnvironmentVariable("CCO_ROOT", Root);
+        Environment.SetEnvironmentVariable("CCO_RUNTIME", Path.Combine(Root, "runtime"));
+    }
+}
