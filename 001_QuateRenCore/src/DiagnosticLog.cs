@@ -101,5 +101,6 @@ public enum DiagnosticOutcome
     Blocked,
     Recovering,
     Recovered,
-    Stopped
+    Stopped,
+    Waiting
 }

@@ -4,19 +4,6 @@ using QuateRen.Core;
 
 namespace QuateRen.SensorHost;
 
-/// <summary>
-/// Record of one CPU's limit. MaximumC is the raw target and EffectiveMaximumC is the target after
-/// any configured offset, so the effective value is never above the maximum (for example 100 and
-/// 85).
-/// </summary>
-internal sealed record CpuThermalLimitInfo(
-    string HardwareIdentifier,
-    string Model,
-    double MaximumC,
-    double EffectiveMaximumC,
-    string Source,
-    string Reference);
-
 /// <summary>Conservative CPU model knowledge used only to create an unavailable capability.
 /// It never authorizes a benchmark by itself; an AMD calibration must be measured on hardware.</summary>
 internal static partial class CpuThermalCapability

@@ -49,15 +49,15 @@ internal sealed partial class LhmTelemetryProvider : ITelemetryProvider
         };
         // Attempted is recorded first, so a crash inside Open still leaves a trace of where
         // startup stopped.
-        SensorFlightRecorder.Note(DiagnosticStage.HardwareLibraryOpen, DiagnosticComponent.Unknown, DiagnosticOutcome.Attempted);
+        SensorFlightRecorder.Note(DiagnosticStage.ComputerOpen, DiagnosticComponent.None, DiagnosticOutcome.Enter);
         try { _computer.Open(); }
         catch (Exception ex)
         {
-            SensorFlightRecorder.Note(DiagnosticStage.HardwareLibraryOpen, DiagnosticComponent.Unknown, DiagnosticOutcome.Failed, ex);
+            SensorFlightRecorder.Note(DiagnosticStage.ComputerOpen, DiagnosticComponent.None, DiagnosticOutcome.Failed, ex);
             // Rethrown after logging; the provider cannot work without an open library.
             throw;
         }
-        SensorFlightRecorder.Note(DiagnosticStage.HardwareLibraryOpen, DiagnosticComponent.Unknown, DiagnosticOutcome.Succeeded);
+        SensorFlightRecorder.Note(DiagnosticStage.ComputerOpen, DiagnosticComponent.None, DiagnosticOutcome.Success);
         if (SensorFlightRecorder.Current is not null)
         {
             // One-time record of whether the motherboard exposes a Super I/O chip.
@@ -74,15 +74,15 @@ internal sealed partial class LhmTelemetryProvider : ITelemetryProvider
                 {
                     // A report failure is logged and treated as no chip id, so diagnostics never
                     // abort construction.
-                    SensorFlightRecorder.Note(DiagnosticStage.SuperIoDetection, DiagnosticComponent.Unknown, DiagnosticOutcome.Failed, ex);
+                    SensorFlightRecorder.Note(DiagnosticStage.Discovery, DiagnosticComponent.None, DiagnosticOutcome.Failed, ex);
                 }
             }
-            SensorFlightRecorder.Note(DiagnosticStage.SuperIoDetection,
+            SensorFlightRecorder.Note(DiagnosticStage.Discovery,
                 DiagnosticComponent.Motherboard,
-                motherboard is null ? DiagnosticOutcome.Missing
-                : superIoPresent ? DiagnosticOutcome.Available
-                : chipIdReported ? DiagnosticOutcome.Unsupported
-                : DiagnosticOutcome.NotDetected);
+                motherboard is null ? DiagnosticOutcome.NoMotherboard
+                : superIoPresent ? DiagnosticOutcome.ChipPresent
+                : chipIdReported ? DiagnosticOutcome.ChipMissingRejectedProbe
+                : DiagnosticOutcome.ChipMissingNoLibraryReason);
         }
     }
 
@@ -128,6 +128,10 @@ internal sealed partial class LhmTelemetryProvider : ITelemetryProvider
         foreach (var sub in hw.SubHardware)
             CollectTree(sub, readings);
     }
+
+    /// <summary>Updates one node; a failure is recorded against it and leaves its values non-current.</summary>
+    private bool UpdateNode(IHardware hw) =>
+        TryUpdateCurrent(hw.Update, ex => _updateFailures.Record(hw.Identifier.ToString(), ex, DateTime.UtcNow));
 
     /// <summary>
     /// Runs the hardware update and reports whether it completed; a thrown failure is handed

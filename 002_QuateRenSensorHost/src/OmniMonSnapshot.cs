@@ -355,3 +355,56 @@ public sealed class SensorSnapshot
     [JsonPropertyName("bridgeUptimeSeconds")]
     public double BridgeUptimeSeconds { get; set; }
 }
+
+/// <summary>Who produced the snapshot and in which mode; the app's acceptance reads "mode" and "elevated".</summary>
+public sealed class HostInfo
+{
+    [JsonPropertyName("machineName")]
+    public string MachineName { get; set; } = "";
+    [JsonPropertyName("runtimeEdition")]
+    public string RuntimeEdition { get; set; } = "";
+    [JsonPropertyName("runtimeVersion")]
+    public string RuntimeVersion { get; set; } = "";
+    [JsonPropertyName("processName")]
+    public string ProcessName { get; set; } = "";
+    [JsonPropertyName("mode")]
+    public string Mode { get; set; } = "";
+    [JsonPropertyName("elevated")]
+    public bool Elevated { get; set; }
+    [JsonPropertyName("hardwareUpdateFailures")]
+    public List<HardwareUpdateFailure> HardwareUpdateFailures { get; set; } = [];
+    [JsonPropertyName("activeHardwareUpdateFailures")]
+    public List<HardwareUpdateFailure> ActiveHardwareUpdateFailures { get; set; } = [];
+    [JsonPropertyName("lhmBackend")]
+    public LhmBackendInfo? LhmBackend { get; set; }
+    [JsonPropertyName("telemetryTiming")]
+    public TelemetryTimingInfo? TelemetryTiming { get; set; }
+}
+
+/// <summary>Why a cycle published no usable values.</summary>
+public sealed class SnapshotError
+{
+    [JsonPropertyName("code")]
+    public string Code { get; set; } = "";
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+}
+
+/// <summary>One aggregated hardware-update failure; times are round-trip UTC strings.</summary>
+public sealed class HardwareUpdateFailure
+{
+    [JsonPropertyName("hardwareIdentifier")]
+    public string HardwareIdentifier { get; set; } = "";
+    [JsonPropertyName("errorType")]
+    public string ErrorType { get; set; } = "";
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+    [JsonPropertyName("firstSeenUtc")]
+    public string FirstSeenUtc { get; set; } = "";
+    [JsonPropertyName("lastSeenUtc")]
+    public string LastSeenUtc { get; set; } = "";
+    [JsonPropertyName("occurrences")]
+    public int Occurrences { get; set; }
+    [JsonPropertyName("active")]
+    public bool Active { get; set; }
+}

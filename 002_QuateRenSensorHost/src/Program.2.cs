@@ -65,11 +65,11 @@ sealed class HardwareQueryProfiler
     {
         long started = timestamp();
         bool completed = false;
-        DiagnosticStage stage = operation == "update" ? DiagnosticStage.HardwareUpdate : DiagnosticStage.HardwareRead;
+        DiagnosticStage stage = operation == "update" ? DiagnosticStage.HardwareUpdate : DiagnosticStage.HardwareReadout;
         // Enum.TryParse also accepts numeric strings, so IsDefined rejects numbers with no named
         // member; anything else is attributed to Hardware.
         DiagnosticComponent component = Enum.TryParse<DiagnosticComponent>(type, out var parsed) && Enum.IsDefined(parsed)
-            ? parsed : DiagnosticComponent.Hardware;
+            ? parsed : DiagnosticComponent.Other;
         SensorFlightRecorder.Note(stage, component);
         try
         {
@@ -86,7 +86,7 @@ sealed class HardwareQueryProfiler
         }
         finally
         {
-            if (completed) SensorFlightRecorder.Note(stage, component, DiagnosticOutcome.Succeeded);
+            if (completed) SensorFlightRecorder.Note(stage, component, DiagnosticOutcome.Success);
             // Clamped at zero in case the clock goes backwards; a query that threw is still timed,
             // with completed false.
             var timing = new HardwareQueryTiming(id, type, name, operation,

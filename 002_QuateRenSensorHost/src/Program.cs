@@ -246,7 +246,7 @@ internal partial class Program
 
         using var recorder = SensorFlightRecorder.Start("collector", enhancedMode);
         using var storageProvider = new WindowsStorageProvider();
-        SensorFlightRecorder.Note(DiagnosticStage.AmdStartup, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.AmdProviderOpen, contractWrite: true);
         state.amdProvider = AmdTelemetryProvider.TryCreate(nonStopMode, IsElevated(), out var amdDetail);
         TelemetryProviderSnapshot? amdStartup = state.amdProvider?.QualifyStartup(WindowsPciIdentity.ReadCompleteDisplayInventory());
         // The AMD provider is kept only when it reports that the legacy reader is not needed.
@@ -260,7 +260,7 @@ internal partial class Program
             state.amdProvider = null;
             amdStartup = null;
         }
-        SensorFlightRecorder.Note(DiagnosticStage.AmdStartup, outcome: DiagnosticOutcome.Succeeded, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.AmdProviderOpen, outcome: DiagnosticOutcome.Success, contractWrite: true);
         var updateFailures = new HardwareUpdateFailureTracker();
         try { state.lhmProvider = new LhmTelemetryProvider(updateFailures, legacyNeeded); }
         catch (Exception bad)
@@ -270,12 +270,12 @@ internal partial class Program
             return 2;
         }
         state.motherboardFans = null;
-        SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesStart, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesOpen, contractWrite: true);
         state.displayFrames = DisplayFrameCounter.Start(IsElevated(), "QuateRenDisplayFrames_" + HashDirectoryTag(state.outputDir));
-        SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesStart, outcome: DiagnosticOutcome.Succeeded, contractWrite: true);
-        SensorFlightRecorder.Note(DiagnosticStage.GameFramesStart, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesOpen, outcome: DiagnosticOutcome.Success, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.GameFramesOpen, contractWrite: true);
         state.gameFrames = GameFrameCounter.Start(IsElevated(), HashDirectoryTag(state.outputDir));
-        SensorFlightRecorder.Note(DiagnosticStage.GameFramesStart, outcome: DiagnosticOutcome.Succeeded, contractWrite: true);
+        SensorFlightRecorder.Note(DiagnosticStage.GameFramesOpen, outcome: DiagnosticOutcome.Success, contractWrite: true);
         Console.WriteLine("display frames: " + state.displayFrames.Read().State);
         Console.WriteLine($"amd provider: {(state.amdProvider == null ? "disabled" : "enabled")} ({amdDetail})");
         Console.WriteLine($"pawnio      : {state.lhmProvider.Backend.PawnIoState}"
@@ -325,14 +325,14 @@ internal partial class Program
                     previousCycleStart = loopStart;
                     seq++;
                     SensorFlightRecorder.Cycle(seq);
-                    SensorFlightRecorder.Note(DiagnosticStage.CycleStart, contractWrite: false);
-                    SensorFlightRecorder.Note(DiagnosticStage.FrameRead, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.Cycle, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesRead, contractWrite: false);
                     var displayFrameInfo = state.displayFrames.Read();
-                    SensorFlightRecorder.Note(DiagnosticStage.FrameRead, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.DisplayFramesRead, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     var lhmStart = busWatch.Elapsed;
                     SensorFlightRecorder.Note(DiagnosticStage.LhmPoll, contractWrite: false);
                     var lhmSnapshot = state.lhmProvider.Poll();
-                    SensorFlightRecorder.Note(DiagnosticStage.LhmPoll, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.LhmPoll, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     var lhmPollMs = (busWatch.Elapsed - lhmStart).TotalMilliseconds;
                     var amdStart = busWatch.Elapsed;
                     SensorFlightRecorder.Note(DiagnosticStage.AmdPoll, contractWrite: false);
@@ -341,21 +341,21 @@ internal partial class Program
                     // poll.
                     var amdSnapshot = amdStartup ?? state.amdProvider?.Poll();
                     amdStartup = null;
-                    SensorFlightRecorder.Note(DiagnosticStage.AmdPoll, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.AmdPoll, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     double? amdPollMs = state.amdProvider == null
                         ? null
                         : (busWatch.Elapsed - amdStart).TotalMilliseconds;
                     var mergeStart = busWatch.Elapsed;
-                    SensorFlightRecorder.Note(DiagnosticStage.MergeConvert, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.Merge, contractWrite: false);
                     var sensors = TelemetryMerger.Merge(lhmSnapshot, amdSnapshot, DateTime.UtcNow);
-                    SensorFlightRecorder.Note(DiagnosticStage.MergeConvert, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.Merge, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     var mergeMs = (busWatch.Elapsed - mergeStart).TotalMilliseconds;
                     int clamped = 0;
                     // Clamping changes readings in place before the convenience view is built, so
                     // the derived figures never see rejected values.
                     foreach (var r in sensors) if (Sanitize.ClampRawSensor(r)) clamped++;
                     var convenienceStart = busWatch.Elapsed;
-                    SensorFlightRecorder.Note(DiagnosticStage.RawConvert, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.Convenience, contractWrite: false);
                     var logicalStorage = StorageMerge.Inventory();
                     var windowsStorage = storageProvider.Poll(logicalStorage);
                     var convenience = ConvenienceBuilder.BuildWithWindowsInventory(
@@ -371,17 +371,17 @@ internal partial class Program
                     WindowsStorageProvider.Apply(
                         convenience.Storage, logicalStorage, windowsStorage);
                     var convenienceBuildMs = (busWatch.Elapsed - convenienceStart).TotalMilliseconds;
-                    SensorFlightRecorder.Note(DiagnosticStage.RawConvert, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.Convenience, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     if (enhancedMode)
                     {
-                        SensorFlightRecorder.Note(DiagnosticStage.MotherboardFan, contractWrite: false);
+                        SensorFlightRecorder.Note(DiagnosticStage.FanSessionAttach, contractWrite: false);
                         // The motherboard fan session is created lazily and only in enhanced mode.
                         // A null result is retried on every later cycle because of ??=.
                         state.motherboardFans ??= MotherboardFanHostSession.TryCreate(state.lhmProvider);
-                        SensorFlightRecorder.Note(DiagnosticStage.MotherboardFan, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
-                        SensorFlightRecorder.Note(DiagnosticStage.MotherboardTick, contractWrite: false);
+                        SensorFlightRecorder.Note(DiagnosticStage.FanSessionAttach, outcome: DiagnosticOutcome.Success, contractWrite: false);
+                        SensorFlightRecorder.Note(DiagnosticStage.FanTick, contractWrite: false);
                         state.motherboardFans?.Tick(sensors, convenience, wallStart);
-                        SensorFlightRecorder.Note(DiagnosticStage.MotherboardTick, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                        SensorFlightRecorder.Note(DiagnosticStage.FanTick, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     }
                     var lhmFailures = updateFailures.SnapshotActive();
                     var health = SnapshotHealth.Evaluate(sensors, lhmFailures);
@@ -448,12 +448,12 @@ internal partial class Program
                     // Diagnostic fields prepared before this write describe the previous
                     // cycle; add this same cycle's own preparation cost afterwards.
                     timing.WorkBeforeWriteMs = (busWatch.Elapsed - loopStart).TotalMilliseconds;
-                    SensorFlightRecorder.Note(DiagnosticStage.AtomicWrite, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.SnapshotSubmit, contractWrite: false);
                     // The snapshot is handed to the frame publisher, which also writes on its own
                     // timer with game-frame reads. This call blocks until the cycle's write result
                     // is available.
                     var publication = state.framePublisher.SubmitAndWait(snapshot);
-                    SensorFlightRecorder.Note(DiagnosticStage.AtomicWrite, outcome: DiagnosticOutcome.Succeeded, contractWrite: false);
+                    SensorFlightRecorder.Note(DiagnosticStage.SnapshotSubmit, outcome: DiagnosticOutcome.Success, contractWrite: false);
                     var wr = publication.Write;
                     var writeMs = publication.WriteMs;
                     lastWriteMs = writeMs;
@@ -484,7 +484,7 @@ internal partial class Program
                     // idleExit seconds remains in the output directory.
                     if (idleExit > 0 && !SnapshotWriter.AnyOrbHeartbeatFresh(state.outputDir, TimeSpan.FromSeconds(idleExit)))
                     { boundedStop = true; Console.WriteLine("no fresh orb heartbeat — exiting (parity with the PS bridge)"); break; }
-                    SensorFlightRecorder.Note(DiagnosticStage.HeartbeatWait,
+                    SensorFlightRecorder.Note(DiagnosticStage.CycleComplete,
                         outcome: DiagnosticOutcome.Waiting, contractWrite: false);
                     var elapsedMs = (busWatch.Elapsed - loopStart).TotalMilliseconds;
                     // The sleep covers only what is left of the interval after the work. An
@@ -496,7 +496,7 @@ internal partial class Program
             }
             catch (Exception collectorBad)
             {
-                SensorFlightRecorder.Note(DiagnosticStage.CollectorFault, outcome: DiagnosticOutcome.Failed,
+                SensorFlightRecorder.Note(DiagnosticStage.Exiting, outcome: DiagnosticOutcome.Failed,
                     error: collectorBad, force: true, contractWrite: false);
                 throw;
             }

@@ -113,7 +113,7 @@ internal sealed class IndependentFrameSnapshotPublisher : IDisposable
     /// Records the failure before cancelling, so a SubmitAndWait that sees the stop also sees the
     /// reason.
     /// </summary>
-    private void Fail(string message) { SensorFlightRecorder.Note(DiagnosticStage.Publishing, DiagnosticComponent.None, DiagnosticOutcome.Fault, null, 0, true, false); lock (_gate) _failure = message; _stop.Cancel(); _fatal(message); }
+    private void Fail(string message) { SensorFlightRecorder.Note(DiagnosticStage.SnapshotPublisher, DiagnosticComponent.None, DiagnosticOutcome.Failed, null, 0, true, false); lock (_gate) _failure = message; _stop.Cancel(); _fatal(message); }
     public void Dispose()
     {
         lock (_disposeGate)
