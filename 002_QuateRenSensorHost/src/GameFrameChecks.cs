@@ -185,7 +185,7 @@ internal static class GameFrameChecks
                 new string('a', 32), "AB12", _ => false));
         RunDecoderChecks(Check);
         RunKernelDecoderChecks(Check);
-        var properties = GameFrameCounter.CreateSessionProperties("pure-properties", independentRealTime: true);
+        var properties = GameFrameCounter.CreateSessionProperties("pure-properties", start: true);
         try
         {
             // Offset 64 of the ETW session properties block is the log-file mode. Offsets 40, 48,
@@ -495,7 +495,7 @@ internal static class GameFrameChecks
                     Marshal.WriteInt32(data + pointer, unchecked((int)value));
                 }
                 else Marshal.WriteInt32(data, unchecked((int)value));
-                GameFrameCounter.DecodeEvent(record, tracker, qpcFrequency: 1000);
+                GameFrameCounter.DecodeEvent(record, tracker, arrival: 1000);
             }
             finally { Marshal.FreeHGlobal(data); Marshal.FreeHGlobal(record); }
         }
@@ -587,7 +587,7 @@ internal static class GameFrameChecks
         // Both helpers refuse any name outside the lifecycle test prefix, so they can never query
         // or stop a session they do not own. 87 is the invalid-parameter result.
         if (!name.StartsWith("QuateRenGameFrames_lifecycle_", StringComparison.Ordinal)) return false;
-        var properties = GameFrameCounter.CreateSessionProperties(name, independentRealTime: false);
+        var properties = GameFrameCounter.CreateSessionProperties(name, start: false);
         try
         {
             return ControlTraceW(0, name, properties, 0) == 0 &&
@@ -657,7 +657,7 @@ internal static class GameFrameChecks
             if (pointer == 4) Marshal.WriteInt32(data + 4, unchecked((int)window));
             else Marshal.WriteInt64(data + 4, (long)window);
             Marshal.WriteInt32(data + 16 + pointer, unchecked((int)status));
-            GameFrameCounter.DecodeEvent(record, tracker, qpcFrequency: 1000);
+            GameFrameCounter.DecodeEvent(record, tracker, arrival: 1000);
         }
         finally { Marshal.FreeHGlobal(record); Marshal.FreeHGlobal(data); }
     }

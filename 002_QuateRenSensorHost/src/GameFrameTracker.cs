@@ -58,7 +58,7 @@ internal sealed class GameFrameTracker
         _gapUntil = now + (long)(5 * _frequency);
     }
 
-    internal void Start(uint pid, uint tid, string runtime, ulong swap, long qpc, bool test)
+    internal void Start(uint pid, uint tid, string runtime, ulong swap, long qpc, bool test = false)
     {
         var key = (pid, tid, runtime);
         if (pid == 0 || swap == 0 || qpc < _origin)
@@ -82,10 +82,10 @@ internal sealed class GameFrameTracker
         _pending[key] = (swap, qpc, test);
     }
 
-    internal void Stop(uint pid, uint tid, string runtime, long qpc, uint result, long? arrival = null)
+    internal void Stop(uint pid, uint tid, string runtime, long qpc, uint CompletionResult, long? arrival = null)
     {
         if (!_pending.Remove((pid, tid, runtime), out var start)) return;
-        if (start.Test || qpc < start.Qpc || result != 0) return;
+        if (start.Test || qpc < start.Qpc || CompletionResult != 0) return;
         // A frame that began before an already published window end would change a reported
         // second, so the data is dropped and a gap starts from arrival time when given.
         if (start.Qpc < _publishedEnd) { LateEvents++; Gap(arrival ?? qpc); return; }

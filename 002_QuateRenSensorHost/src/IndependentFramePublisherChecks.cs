@@ -26,7 +26,7 @@ internal static class IndependentFramePublisherChecks
         hardware.Sensors[0].Value = 42f;
 
         long now = 9000, delivered = 0;
-        var tracker = new GameFrameTracker(captureDelayMs: 1000, timestampBiasTicks: 0);
+        var tracker = new GameFrameTracker(frequency: 1000, origin: 0);
         int activeWrites = 0, maximumActive = 0, failures = 0;
         var results = new List<SensorSnapshot>();
         var gate = new object();
@@ -68,7 +68,8 @@ internal static class IndependentFramePublisherChecks
                     finally { Interlocked.Decrement(ref activeWrites); }
                 },
                 _ => Interlocked.Increment(ref failures),
-                () => origin.AddMilliseconds(now));
+                () => origin.AddMilliseconds(now),
+                periodMs: 50);
             var result = publisher.SubmitAndWait(hardware);
             // Mutated after submission; later checks expect 42, showing the publisher kept its own
             // frozen copy.
