@@ -162,7 +162,7 @@ public static class SmartMembers
                 // Endurance decides the state only when nothing else did. For example, 5%
                 // remaining is a warning, 0% is critical, and 10% or more is healthy.
                 if (remainingLife is { } remaining && health == "unknown") health = remaining <= 0 ? "critical" : remaining < 10 ? "warning" : "healthy";
-                var (media, rotational) = MediaEvidenceFromSmartEvidence(root);
+                var (media, rotational, _) = MediaEvidenceFromSmartEvidence(root);
                 var serial = Str(root, "serial_number");
                 var controller = ParseControllerPort(device, devType);
                 double? capacityBytes = root.TryGetProperty("user_capacity", out var capacity) && capacity.TryGetProperty("bytes", out var bytes) ? FiniteNumber(bytes) : null;
@@ -199,15 +199,15 @@ public static class SmartMembers
         return _cache;
     }
 
-    internal static (string media, bool rotational) MediaEvidenceFromSmartEvidence(JsonElement root)
+    internal static (string media, bool rotational, bool WasFinite) MediaEvidenceFromSmartEvidence(JsonElement root)
     {
         if (!root.TryGetProperty("rotation_rate", out var rate) || rate.ValueKind != JsonValueKind.Number)
-            return ("Unknown", false);
+            return ("Unknown", false, false);
         if (!rate.TryGetDouble(out var value) || !double.IsFinite(value) || value < 0)
-            return ("Unknown", false);
+            return ("Unknown", false, false);
         // A rotation rate of 0 means solid state. Any positive rate means rotating media. A
         // negative or non-finite rate stays Unknown.
-        return value == 0 ? ("SSD", false) : ("HDD", true);
+        return value == 0 ? ("SSD", false, true) : ("HDD", true, true);
     }
 
     internal static string MediaTypeFromSmartEvidence(JsonElement root)
@@ -216,6 +216,143 @@ public static class SmartMembers
     private static double? FiniteNumber(JsonElement value)
         => value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var parsed) && double.IsFinite(parsed) ? parsed : null;
 
+
+    /// <summary>
+    /// Attaches physical members to the storage rows they are proven to belong to: Storage Spaces
+    /// members by Windows association, RAID members by the controller's serial list. Anything less
+    /// than proof (one compatible array, a unique model and size) is only suggested on a copy that
+    /// stays unassigned. Probe members are copied, never changed, so one probe result can serve
+    /// several topologies.
+    /// </summary>
+    public static StorageMemberCollection Apply(List<StorageConvenience> storage, IReadOnlyList<WinDisk> disks,
+        SmartProbeResult? probe, IReadOnlyList<SmartMember>? unassignedEvidence)
+    {
+        probe ??= SmartProbeResult.NotRequested("member-probe-not-requested", "Physical drive-member collection was not requested");
+        var inventory = disks.Where(d => d.DiskNumber is not null && d.UnassignedPhysicalMembers is null)
+            .GroupBy(d => d.DiskNumber!.Value).ToDictionary(g => g.Key, g => g.First());
+        var collection = new StorageMemberCollection();
+        var assigned = new HashSet<string>(StringComparer.Ordinal);
+        // Members are copied and normalised once; pseudo-volumes (the RAID volume reporting as a
+        // drive) are not physical members at all.
+        var probed = probe.State == "complete"
+            ? probe.Members.Where(m => !IsPseudoVolume(m)).Select(CloneMember).ToList()
+            : new List<SmartMember>();
+        foreach (var member in probed) NormalizeMember(member);
+        var probedSerials = SerialIdentityCounts(probed.Select(m => m.Serial));
+        var containers = storage.Where(e => IsRaidBacked(e, inventory) || IsSpacesBacked(e, inventory)).ToList();
+        var arraysWithoutList = containers.Where(e => IsRaidBacked(e, inventory) &&
+            inventory[e.DiskNumber!.Value].ProvenMemberSerialNumbers is not { Count: > 0 }).ToList();
+        bool probeUnavailable = false, incomplete = false;
+
+        foreach (var entry in containers)
+        {
+            var disk = inventory[entry.DiskNumber!.Value];
+            if (IsSpacesBacked(entry, inventory))
+            {
+                if (disk.ProvenMembers is { Count: > 0 } proven)
+                {
+                    foreach (var exact in proven.Select(CloneMember))
+                    {
+                        NormalizeMember(exact);
+                        var telemetry = probed.Where(m => SerialEquals(m.Serial, exact.Serial)).ToList();
+                        if (telemetry.Count == 1 && probedSerials.GetValueOrDefault(StorageIdentity.TrustedSerialKey(exact.Serial)) == 1)
+                        {
+                            MergeExactMember(exact, telemetry[0]);
+                            assigned.Add(telemetry[0].MemberId);
+                        }
+                        Attach(exact, entry, disk, "windows-storage-spaces-association", 1.0, assigned);
+                    }
+                    entry.MemberAttributionState = disk.MemberMappingState ?? "complete";
+                    entry.MemberAttributionReason = disk.MemberMappingReason;
+                    RollUp(entry);
+                }
+                else
+                {
+                    entry.MemberAttributionState = "unavailable";
+                    entry.MemberAttributionReason = disk.MemberMappingReason is { Length: > 0 } reason &&
+                        reason.Contains(StorageSpacesTopology.MissingRelationshipReason, StringComparison.Ordinal)
+                        ? reason : StorageSpacesTopology.MissingRelationshipReason;
+                }
+                continue;
+            }
+            if (probe.State != "complete")
+            {
+                entry.MemberAttributionState = "unavailable";
+                entry.MemberAttributionReason = probe.Reason;
+                probeUnavailable = true;
+                continue;
+            }
+            var listed = disk.ProvenMemberSerialNumbers;
+            if (listed is { Count: > 0 })
+            {
+                var listedCounts = SerialIdentityCounts(listed);
+                if (listedCounts.Values.Any(count => count > 1) || listedCounts.Count != listed.Count)
+                {
+                    entry.MemberAttributionState = "partial";
+                    entry.MemberAttributionReason = "The controller lists a drive identity more than once, so membership is only inferred.";
+                    continue;
+                }
+                foreach (var member in probed.Where(m => !assigned.Contains(m.MemberId) &&
+                    listedCounts.ContainsKey(StorageIdentity.TrustedSerialKey(m.Serial)) &&
+                    probedSerials.GetValueOrDefault(StorageIdentity.TrustedSerialKey(m.Serial)) == 1).ToList())
+                    Attach(member, entry, disk, "controller-membership", 1.0, assigned);
+                bool all = entry.Members.Count == listed.Count;
+                entry.MemberAttributionState = all ? "complete" : "partial";
+                entry.MemberAttributionReason = all ? null : "Not every drive the controller lists was returned by the member probe.";
+                incomplete |= !all;
+                RollUp(entry);
+                continue;
+            }
+            // Without a controller list the array's members cannot be proven.
+            entry.MemberAttributionState = arraysWithoutList.Count > 1 ? "ambiguous" : "partial";
+            entry.MemberAttributionReason = "The controller does not list its drives, so membership is only inferred.";
+            incomplete |= arraysWithoutList.Count == 1 && probed.Count == 0;
+        }
+
+        // What is left is visible but unassigned; a copy may carry a suggestion, never a placement.
+        var directDisks = inventory.Values.Where(d => d.BusType is not ("RAID" or "Spaces")).ToList();
+        foreach (var member in probed.Where(m => !assigned.Contains(m.MemberId)))
+        {
+            var arrays = arraysWithoutList.Select(e => inventory[e.DiskNumber!.Value])
+                .Where(d => NormalizeLabel(member.MediaType) == "Unknown" || NormalizeLabel(d.MediaType) == "Unknown" ||
+                    string.Equals(member.MediaType, d.MediaType, StringComparison.OrdinalIgnoreCase)).ToList();
+            var direct = directDisks.Where(d => ModelMatches(member.Model, d.Name ?? "") &&
+                SizeCompatible(member.CapacityGB, d.TotalSpaceGB)).ToList();
+            if (arraysWithoutList.Count == 1 && arrays.Count == 1) Suggest(member, arrays[0], "single-compatible-array", 0.65);
+            else if (arraysWithoutList.Count == 0 && direct.Count == 1 && member.CapacityGB is > 0) Suggest(member, direct[0], "unique-model-size", 0.9);
+            collection.UnassignedMembers.Add(member);
+        }
+        foreach (var evidence in (unassignedEvidence ?? []).Concat(disks.SelectMany(d => d.UnassignedPhysicalMembers ?? [])))
+        {
+            var member = CloneMember(evidence);
+            NormalizeMember(member);
+            collection.UnassignedMembers.Add(member);
+        }
+
+        var states = containers.Select(e => e.MemberAttributionState).ToList();
+        bool unassigned = collection.UnassignedMembers.Count > 0;
+        if (states.Count == 0 && !unassigned) collection.State = "not-applicable";
+        else if (states.Contains("ambiguous")) collection.State = "ambiguous";
+        else if (!unassigned && states.All(state => state == "complete")) collection.State = "complete";
+        else if (!unassigned && states.All(state => state == "unavailable")) collection.State = "unavailable";
+        else collection.State = "partial";
+        if (containers.Count > 0 && containers.All(e => IsSpacesBacked(e, inventory))) collection.Provider = "windows-storage";
+        (collection.ReasonCode, collection.Reason) = collection.State switch
+        {
+            "not-applicable" or "complete" => ((string?)null, (string?)null),
+            _ when probeUnavailable => (probe.ReasonCode, probe.Reason),
+            _ when incomplete => ("array-member-inventory-incomplete", "Some array members could not be identified."),
+            _ when unassigned => ("drive-identity-ambiguous", "Some physical drives could not be tied to exactly one Windows disk."),
+            "ambiguous" => ("array-member-ambiguous", "More than one array could hold the same drives."),
+            _ => ("storage-spaces-association-unavailable", StorageSpacesTopology.MissingRelationshipReason),
+        };
+        return collection;
+    }
+
+    /// <summary>A RAID controller's own volume, reported by smartctl as if it were a drive.</summary>
+    private static bool IsPseudoVolume(SmartMember member) =>
+        member.Model.Contains("Raid", StringComparison.OrdinalIgnoreCase) &&
+        member.Model.Contains("Volume", StringComparison.OrdinalIgnoreCase);
 
     private static void Attach(SmartMember member, StorageConvenience entry, WinDisk disk, string provenance, double confidence, HashSet<string> assigned)
     {
@@ -667,6 +804,7 @@ public static class SmartMembers
         if (devType?.Contains("nvme", StringComparison.OrdinalIgnoreCase) == true || device?.Contains("nvme", StringComparison.OrdinalIgnoreCase) == true) return "NVMe";
         if (string.Equals(devType, "csmi", StringComparison.OrdinalIgnoreCase)) return "Controller";
         if (string.Equals(devType, "ata", StringComparison.OrdinalIgnoreCase)) return "ATA";
+        if (string.Equals(devType, "sat", StringComparison.OrdinalIgnoreCase)) return "SATA";
         if (string.Equals(devType, "scsi", StringComparison.OrdinalIgnoreCase)) return "SCSI";
         return "Unknown";
     }

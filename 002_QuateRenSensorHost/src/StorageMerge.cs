@@ -9,7 +9,7 @@ public static class StorageMerge
     private static List<WinDisk>? _cache;
     private static DateTime _cachedAtUtc = DateTime.MinValue;
     internal sealed record OsDiskRow(int DiskNumber, string Name, double? SizeGB, string HealthState,
-        string BusType, string? SerialNumber, string? PhysicalLocation);
+        string BusType, string? SerialNumber, string? PhysicalLocation = null);
     internal sealed record PhysicalDiskMetadata(string DeviceId, string Name, double? SizeGB,
         string HealthState, string BusType, string MediaType, string? SerialNumber, string? PhysicalLocation);
 
@@ -258,10 +258,6 @@ public static class StorageMerge
                 row.SerialNumber,
                 row.PhysicalLocation ?? physical?.PhysicalLocation,
                 UnassignedPhysicalMembers: null,
-                DirectMembers: null,
-                ParityPolicy: null,
-                StoragePoolUniqueId: null,
-                VirtualDisks: null,
                 FreeSpaceGB: sizeSum > 0 ? (double?)Math.Round(freeSum / 1073741824d, 1) : null));
         }
         return inventory;

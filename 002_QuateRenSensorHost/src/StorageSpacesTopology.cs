@@ -23,7 +23,7 @@ internal static class StorageSpacesTopology
     internal sealed record PhysicalDiskRow(
         string ObjectId, string? FriendlyName, string? SerialNumber, string? UniqueId,
         string? HealthState, string? BusType, string? MediaType, double? SizeGB,
-        string? PhysicalLocation, int? SlotNumber);
+        string? PhysicalLocation, int? SlotNumber = null);
     internal sealed record AssociationRow(string VirtualDiskObjectId, string RelatedObjectId);
     internal sealed record RawSnapshot(IReadOnlyList<DiskRow> Disks, IReadOnlyList<VirtualDiskRow> VirtualDisks,
         IReadOnlyList<PhysicalDiskRow> PhysicalDisks, IReadOnlyList<AssociationRow> VirtualDiskToDisks,
@@ -218,7 +218,7 @@ internal static class StorageSpacesTopology
                 mapping.Disk.SerialNumber, mapping.Disk.PhysicalLocation,
                 mapping.PhysicalMembers.Select(m => m.SerialNumber)
                     .Where(s => !string.IsNullOrWhiteSpace(s)).Cast<string>().ToList(),
-                members, result.State, result.Reason));
+                members, result.State, result.Reason, FreeSpaceGB: FreeGB(letters, volumes)));
         }
         // Drops the standalone row of a physical drive that is now shown as a Spaces member, but
         // only when it has no drive letters and its serial is unique both among members and in the
@@ -274,6 +274,14 @@ internal static class StorageSpacesTopology
             RelationshipProvenance = relationshipProvenance,
             RelationshipConfidence = relationshipConfidence,
         };
+    }
+
+    private static double? FreeGB(List<string> letters, IReadOnlyDictionary<string, (double totalBytes, double freeBytes)> volumes)
+    {
+        double total = 0, free = 0;
+        foreach (var letter in letters)
+            if (volumes.TryGetValue(letter, out var v)) { total += v.totalBytes; free += v.freeBytes; }
+        return total > 0 ? Math.Round(free / 1073741824d, 1) : null;
     }
 
     private static double? UsedPercent(List<string> letters, IReadOnlyDictionary<string, (double totalBytes, double freeBytes)> volumes)

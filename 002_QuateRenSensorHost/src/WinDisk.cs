@@ -16,7 +16,7 @@ public sealed record WinDisk(
     string? MediaType,
     double? TotalSpaceGB,
     string? SerialNumber,
-    string? PhysicalLocation,
+    string? PhysicalLocation = null,
     IReadOnlyList<string>? ProvenMemberSerialNumbers = null,
     IReadOnlyList<SmartMember>? ProvenMembers = null,
     string? MemberMappingState = null,
