@@ -150,6 +150,123 @@ public static partial class GpuFanControl
         }
     }
 
+    /// <summary>
+    /// One journaled fan transaction. A manual mode stores the original settings and the pending
+    /// target before its single write, then verifies the readback; a failed write is rolled back
+    /// when only this transaction changed the card, and any other change latches a conflict that
+    /// no later command overwrites. AUTO writes the stored original back only while the card still
+    /// shows what this helper left there.
+    /// </summary>
+    public static GpuFanResult Execute(GpuFanCommand command, DateTime now, IGpuFanDevice device, IGpuFanStore store)
+    {
+        GpuFanResult Result(bool ok, string detail, string state = "failed") =>
+            new(ok, command.Adapter, command.Mode, command.RequestId, detail, state);
+        if (!ValidCommand(command, now)) return Result(false, "The fan request is invalid or expired; the GPU was not touched.");
+        GpuFanJournal? journal;
+        try { journal = store.Read(); }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        { return Result(false, $"The fan recovery journal could not be read ({exception.Message}); the GPU was not touched."); }
+        if (journal is not null)
+        {
+            if (journal.Adapter != command.Adapter)
+                return Result(false, "The recovery journal belongs to another GPU; nothing was replayed.");
+            if (journal.RecoveryState != "owned")
+                return Result(false, "An earlier fan state could not be verified or was changed outside this helper; it is left as it is.",
+                    journal.RecoveryState);
+            if (journal.Owner is not null && journal.Owner != command.Owner)
+                return Result(false, "Another live owner holds this GPU's fan setting.", "owned");
+        }
+        if (command.ExpectedTestRequestId is not null && journal?.TestRequestId != command.ExpectedTestRequestId)
+            return Result(false, "The expired test was superseded; no setting was overwritten.", "superseded");
+        if (!device.CanRestoreFanState)
+        {
+            try { if (command.Mode == "auto" && journal is not null) store.Save(journal with { RecoveryState = "mode-unverified" }); }
+            catch (Exception exception) when (IsPersistenceFailure(exception)) { }
+            return Result(false, "This driver connection cannot restore the fan state it would change.", "mode-unverified");
+        }
+
+        GpuFanResult Conflict(GpuFanJournal owned, string detail)
+        {
+            try { store.Save(owned with { RecoveryState = "conflict" }); }
+            catch (Exception exception) when (IsPersistenceFailure(exception))
+            { return Result(false, detail + " The conflict could not be saved: " + exception.Message, "conflict-unpersisted"); }
+            return Result(false, detail + " The external setting is kept and fan control stays blocked.", "conflict");
+        }
+
+        if (command.Mode == "auto")
+        {
+            if (journal is null) return Result(true, "No fan change is owned; the driver keeps its own settings.", "unchanged");
+            var observed = device.Read();
+            if (!Same(observed, journal.Last) && !Same(observed, journal.Baseline) &&
+                !(journal.Pending is { } target && IsOwnedTransition(observed, journal.Last, target)))
+                return Conflict(journal, "The fan settings were changed outside this helper.");
+            try
+            {
+                device.Write(journal.Baseline, observed);
+                if (!Same(device.Read(), journal.Baseline)) return Result(false, "The driver did not confirm the original fan settings; the journal is kept.", "pending");
+                store.Clear();
+                return Result(true, "The original fan settings were restored and verified.", "restored");
+            }
+            catch (GpuFanOwnershipConflictException exception) { return Conflict(journal, exception.Message); }
+            catch (Exception exception) when (exception is not OutOfMemoryException)
+            { return Result(false, "Restoring the original fan settings failed (" + exception.Message + "); the journal is kept.", "pending"); }
+        }
+
+        if (journal?.Pending is not null) return Result(false, "An earlier fan change is still being recovered.", "pending");
+        var before = device.Read();
+        if (journal is not null && !Same(before, journal.Last))
+            return Conflict(journal, "The fan settings were changed outside this helper.");
+        GpuFanSettings next;
+        try { next = Profile(journal?.Baseline ?? before, device.Limits, command.Mode); }
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException)
+        { return Result(false, exception.Message, "unsupported"); }
+        var pending = (journal ?? new GpuFanJournal(command.Adapter, before, before, "auto")) with
+        {
+            Pending = next, Owner = command.Owner, Writer = command.Writer, TestDeadlineUtc = command.TestDeadlineUtc,
+            TestRequestId = command.TestDeadlineUtc is null ? null : command.RequestId,
+        };
+        try { store.Save(pending); }
+        catch (Exception exception) when (IsPersistenceFailure(exception))
+        { return Result(false, "The original fan settings could not be saved, so nothing was written: " + exception.Message); }
+
+        string state = "failed";
+        Exception failure;
+        try
+        {
+            device.WriteBounded(next, before, command.TestDeadlineUtc);
+            var after = device.Read();
+            if (Same(after, next))
+            {
+                store.Save(pending with { Mode = command.Mode, Last = after, Pending = null });
+                return Result(true, "The driver confirmed the requested fan settings.", "verified");
+            }
+            failure = new InvalidOperationException("The driver reported success but the fan settings did not change.");
+        }
+        catch (GpuFanOwnershipConflictException exception) { return Conflict(pending, exception.Message); }
+        catch (GpuFanResetRequiredException exception) { failure = exception; state = "unsupported"; }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { failure = exception; }
+
+        // The card is read again: untouched means nothing to undo, this transaction's own partial
+        // change is rolled back, anything else is someone else's and is left alone.
+        try
+        {
+            var current = device.Read();
+            if (Same(current, before)) { store.Clear(); return Result(false, failure.Message + " Nothing was changed.", state); }
+            if (!IsOwnedTransition(current, before, next))
+                return Conflict(pending, failure.Message + " The fan settings were changed outside this helper.");
+            device.Write(before, current);
+            if (!Same(device.Read(), before)) return Result(false, failure.Message + " The rollback was not confirmed; recovery is pending.", state);
+            store.Clear();
+            return Result(false, failure.Message + " The partial change was rolled back.", state);
+        }
+        catch (GpuFanOwnershipConflictException exception) { return Conflict(pending, exception.Message); }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        { return Result(false, failure.Message + " The rollback failed (" + exception.Message + "); recovery is pending.", state); }
+    }
+
+    private static bool IsPersistenceFailure(Exception exception) =>
+        exception is IOException or UnauthorizedAccessException or System.Security.SecurityException;
+
     public static GpuFanSettings Profile(GpuFanSettings baseline, GpuFanLimits limits, string mode)
     {
         Validate(baseline, limits);

@@ -1,0 +1,62 @@
+using System.Text.Json;
+using QuateRen.Core;
+using QuateRen.SensorHost;
+
+namespace QuateRen.Tests;
+
+public class GpuFanTests
+{
+    static (int Exit, string Output) Capture(Func<int> run)
+    {
+        var writer = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(writer);
+        try { return (run(), writer.ToString()); }
+        finally { Console.SetOut(original); }
+    }
+
+    [Fact]
+    public void GpuFanTransactionChecksPass()
+    {
+        var (exit, output) = Capture(GpuFanControlChecks.Run);
+        Assert.DoesNotContain("FAIL ", output);
+        Assert.Equal(0, exit);
+    }
+
+    [Fact]
+    public void AmdCapabilityAndCompatibilityChecksPass()
+    {
+        var (exit, output) = Capture(AmdFanCapabilityChecks.Run);
+        Assert.DoesNotContain("FAIL ", output);
+        Assert.Equal(0, exit);
+        var failures = new List<string>();
+        AmdCompatibilityChecks.Run((name, ok) => { if (!ok) failures.Add(name); });
+        Assert.Empty(failures);
+    }
+
+    [Fact]
+    public void WorkerWithoutAdlxAnswersWithADisablingFailure()
+    {
+        var (exit, output) = Capture(AmdWorker.Run);
+        Assert.Equal(1, exit);
+        var response = JsonSerializer.Deserialize<AmdWorkerResponse>(output, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        Assert.Equal("unsupported-missing-adlx", response.ErrorKind);
+        Assert.True(response.DisableForSession);
+        Assert.Contains("Win32 error 126", response.Error);
+    }
+
+    [Fact]
+    public void RecoveryRecordsAreReplacedWholeAndBounded()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var command = new GpuFanCommand("fixture:gpu", "full", Guid.NewGuid().ToString("N"), DateTime.UtcNow);
+        GpuFanRecovery.WriteRecord("fixture:gpu", ".arm.json", command, directory);
+        GpuFanRecovery.WriteRecord("fixture:gpu", ".arm.json", command with { Mode = "smart" }, directory);
+        var path = GpuFanStore.AdapterPath("fixture:gpu", ".arm.json", directory);
+        Assert.Equal("smart", JsonSerializer.Deserialize<GpuFanCommand>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))!.Mode);
+        Assert.Single(Directory.GetFiles(directory));
+        Assert.Throws<InvalidDataException>(() =>
+            GpuFanRecovery.WriteRecord("fixture:gpu", ".arm.json", command with { Adapter = new string('a', 5000) }, directory));
+        Assert.Equal("smart", JsonSerializer.Deserialize<GpuFanCommand>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))!.Mode);
+    }
+}
