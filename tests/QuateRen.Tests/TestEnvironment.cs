@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// Several tests capture Console output and set process environment variables, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QuateRen.Tests;
 
 /// <summary>Points CrystalPaths at a throw-away root and runtime before any test touches them.</summary>
