@@ -32,6 +32,7 @@ internal static class PawnIoBackendProbe
 
     private static (bool Installed, Version? Version) ReadRegistration()
     {
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("PawnIO is a Windows driver.");
         using var service = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\PawnIO");
         if (service?.GetValue("ImagePath") is not string image) return (false, null);
         // Driver image paths are written relative to the system root, e.g. \SystemRoot\System32\drivers\PawnIO.sys.

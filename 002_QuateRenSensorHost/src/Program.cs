@@ -365,7 +365,7 @@ internal partial class Program
                         nonStopMode
                             ? "Physical RAID-member collection is unavailable because smartctl is not part of the manifest-sealed protected payload"
                             : null,
-                        null,
+                        SmartMembers.Probe,
                         MemoryModuleInfo.Get());
                     CpuThermalCapability.Apply(convenience.Cpu, sensors, lhmSnapshot.CpuThermalLimits);
                     WindowsStorageProvider.Apply(

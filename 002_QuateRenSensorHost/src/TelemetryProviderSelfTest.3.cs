@@ -13,6 +13,8 @@ namespace QuateRen.SensorHost
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 ArgumentList =
                 {
                     "-NoLogo", "-NoProfile", "-NonInteractive", "-Command", command

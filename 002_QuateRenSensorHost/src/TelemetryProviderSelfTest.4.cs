@@ -194,7 +194,7 @@ internal static partial class TelemetryProviderSelfTest
         // The probe throws if it is ever invoked, and it also sets a flag so a swallowed exception
         // is still detected.
         var protectedConvenience = ConvenienceBuilder.BuildWithWindowsInventory(
-            [], standaloneDisks, developerStoragePathEnabled: false, notRequestedReason: "sealed controller probe unavailable",
+            [], standaloneDisks, includeSmartMembers: false, memberProbeUnavailableReason: "sealed controller probe unavailable",
             smartProbe: () =>
             {
                 // The flag is set before the throw so the check catches the call even if the
@@ -219,7 +219,7 @@ internal static partial class TelemetryProviderSelfTest
         };
         // No smartProbe is passed, so members cannot be collected.
         var protectedRaid = ConvenienceBuilder.BuildWithWindowsInventory(
-            [], raidDisks, developerStoragePathEnabled: false, notRequestedReason: "sealed controller probe unavailable");
+            [], raidDisks, includeSmartMembers: false, memberProbeUnavailableReason: "sealed controller probe unavailable");
         // The array row stays visible; members are marked "unavailable" rather than shown as an
         // empty healthy set.
         check("controller RAID survives an empty hardware-sensor cycle with honest unavailable members",
@@ -270,7 +270,7 @@ internal static partial class TelemetryProviderSelfTest
         // merging is host-selected, so tests can exercise the same builder without a subprocess.
         var developerProbeCalls = 0;
         // Even with no disks, the developer path calls its probe.
-        _ = ConvenienceBuilder.BuildWithWindowsInventory([], Array.Empty<WinDisk>(), developerStoragePathEnabled: true, smartProbe: () =>
+        _ = ConvenienceBuilder.BuildWithWindowsInventory([], Array.Empty<WinDisk>(), includeSmartMembers: true, smartProbe: () =>
         {
             // Counts calls so that a repeated probe would fail the check.
             developerProbeCalls++;

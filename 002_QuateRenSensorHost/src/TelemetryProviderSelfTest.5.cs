@@ -37,15 +37,15 @@ internal static partial class TelemetryProviderSelfTest
             mapped.Mappings[0].PhysicalMembers.Count == 3 &&
             mapped.Mappings[0].PhysicalMembers.All(m => m.BusType == "NVMe" && m.MediaType == "SSD"));
         var rawUnknown = new WinDisk(
-            diskNumber: 23,
-            name: "Windows did not label this as Spaces",
-            letters: new[] { "Z" },
-            freeGB: 50,
-            service: "healthy",
-            busType: "Unknown",
-            mediaType: "Unknown",
-            sizeGB: 1800,
-            serialNumber: "VIRTUAL-23");
+            DiskNumber: 23,
+            Name: "Windows did not label this as Spaces",
+            Letters: new[] { "Z" },
+            UsedSpacePercent: 50,
+            WindowsHealthState: "healthy",
+            BusType: "Unknown",
+            MediaType: "Unknown",
+            TotalSpaceGB: 1800,
+            SerialNumber: "VIRTUAL-23");
         // The raw Windows row for disk 23 reports an Unknown bus. The proven mapping must rewrite
         // it in place as a "Spaces" row with three proven members, not add a second row for disk
         // 23.
@@ -73,9 +73,9 @@ internal static partial class TelemetryProviderSelfTest
         // Disk 99 must survive untouched, with its USB bus and no letters, next to the replaced
         // disk 23 row. The expected result is two rows, not one.
         var guarded = StorageSpacesTopology.Enrich(
-            [rawUnknown, new WinDisk(diskNumber: 99, name: "Unrelated placeholder-serial disk",
-                letters: Array.Empty<string>(), freeGB: null, service: "healthy", busType: "USB", mediaType: "HDD",
-                sizeGB: 4000, serialNumber: "0", model: "External enclosure")],
+            [rawUnknown, new WinDisk(DiskNumber: 99, Name: "Unrelated placeholder-serial disk",
+                Letters: Array.Empty<string>(), UsedSpacePercent: null, WindowsHealthState: "healthy", BusType: "USB", MediaType: "HDD",
+                TotalSpaceGB: 4000, SerialNumber: "0", PhysicalLocation: "External enclosure")],
             impossibleAssociation,
             new Dictionary<int, List<string>> { [23] = new List<string> { "Z" } },
             new Dictionary<string, (double, double)> { ["Z"] = (1800, 900) });
@@ -118,12 +118,12 @@ internal static partial class TelemetryProviderSelfTest
         // merge it into the pool or drop it.
         var duplicateEnriched = StorageSpacesTopology.Enrich(
             [
-                new WinDisk(diskNumber: 24, name: "Unlabelled pool volume", letters: new[] { "Y" },
-                    freeGB: 50, service: "healthy", busType: "Unknown", mediaType: "Unknown",
-                    sizeGB: 1800, serialNumber: "VIRTUAL-24"),
-                new WinDisk(diskNumber: 98, name: "Unrelated duplicate-serial disk", letters: Array.Empty<string>(),
-                    freeGB: null, service: "healthy", busType: "USB", mediaType: "HDD",
-                    sizeGB: 1000, serialNumber: "VENDOR-DUPLICATE", model: "External bay"),
+                new WinDisk(DiskNumber: 24, Name: "Unlabelled pool volume", Letters: new[] { "Y" },
+                    UsedSpacePercent: 50, WindowsHealthState: "healthy", BusType: "Unknown", MediaType: "Unknown",
+                    TotalSpaceGB: 1800, SerialNumber: "VIRTUAL-24"),
+                new WinDisk(DiskNumber: 98, Name: "Unrelated duplicate-serial disk", Letters: Array.Empty<string>(),
+                    UsedSpacePercent: null, WindowsHealthState: "healthy", BusType: "USB", MediaType: "HDD",
+                    TotalSpaceGB: 1000, SerialNumber: "VENDOR-DUPLICATE", PhysicalLocation: "External bay"),
             ],
             duplicateMapped,
             new Dictionary<int, List<string>> { [24] = new List<string> { "Y" } },
@@ -242,8 +242,8 @@ internal static partial class TelemetryProviderSelfTest
         var firmwareDisks = letterEnriched
             .Concat(new[]
             {
-                new WinDisk(diskNumber: 40, name: "Firmware RAID", letters: new[] { "R" },
-                    freeGB: 20, service: "healthy", busType: "RAID", mediaType: "SSD", sizeGB: 1000),
+                new WinDisk(DiskNumber: 40, Name: "Firmware RAID", Letters: new[] { "R" },
+                    UsedSpacePercent: 20, WindowsHealthState: "healthy", BusType: "RAID", MediaType: "SSD", TotalSpaceGB: 1000),
             })
             .ToList();
         SmartMembers.Apply(
@@ -332,8 +332,8 @@ internal static partial class TelemetryProviderSelfTest
             new[] { new StorageSpacesTopology.AssociationRow("pool-1", "physical-warning") })));
         var partialEnriched = StorageSpacesTopology.Enrich(
             [
-                new WinDisk(diskNumber: 23, name: "Three-way NVMe mirror", letters: new[] { "Z" },
-                    freeGB: 50, service: "warning", busType: "Spaces", mediaType: "Unknown", sizeGB: 1800),
+                new WinDisk(DiskNumber: 23, Name: "Three-way NVMe mirror", Letters: new[] { "Z" },
+                    UsedSpacePercent: 50, WindowsHealthState: "warning", BusType: "Spaces", MediaType: "Unknown", TotalSpaceGB: 1800),
             ],
             partial,
             new Dictionary<int, List<string>> { [23] = new List<string> { "Z" } },

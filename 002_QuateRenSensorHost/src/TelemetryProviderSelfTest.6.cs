@@ -124,8 +124,8 @@ internal static partial class TelemetryProviderSelfTest
         var clock = new MutableClock(new DateTime(2026, 8, 28, 20, 0, 0, DateTimeKind.Utc));
         var workers = new Queue<FakeWorkerTransport>(new[]
         {
-            FakeWorkerTransport.Line(Error("transient ADLX read error", disable: false)),
-            FakeWorkerTransport.Line(Error("second transient ADLX read error", disable: false)),
+            FakeWorkerTransport.Line(Error("transient ADLX read error", disableForSession: false)),
+            FakeWorkerTransport.Line(Error("second transient ADLX read error", disableForSession: false)),
             FakeWorkerTransport.Line(Success(clock.UtcNow))
         });
         var starts = 0;
@@ -285,7 +285,7 @@ internal static partial class TelemetryProviderSelfTest
                 staticRejectingProvider.Diagnostics.State == "backoff");
         }
         var stuck = FakeWorkerTransport.Line(Error(
-            "unsupported", "unsupported-missing-adlx", disable: true));
+            "unsupported", "unsupported-missing-adlx", disableForSession: true));
         // The fake worker refuses to stop, so the provider can never confirm the child exited. The
         // test asserts that, while the stop is unconfirmed, neither a new worker nor the legacy
         // reader may run, even after a minute and a session-disabling error.
@@ -330,8 +330,8 @@ internal static partial class TelemetryProviderSelfTest
         {
             capStarts++;
             return null;
-        }, capClock, startFailureBackoff: TimeSpan.FromSeconds(1),
-            maximumFailureBackoff: TimeSpan.FromSeconds(4));
+        }, capClock, initialBackoff: TimeSpan.FromSeconds(1),
+            maximumBackoff: TimeSpan.FromSeconds(4));
         for (var expected = 1; expected <= 4; expected *= 2)
         {
             capProvider.Poll();
@@ -378,7 +378,7 @@ internal static partial class TelemetryProviderSelfTest
     private static void VerifySessionDisable(string name, string errorKind,
         MutableClock clock, Action<string, bool> check)
     {
-        var worker = FakeWorkerTransport.Line(Error(name, errorKind, disable: true));
+        var worker = FakeWorkerTransport.Line(Error(name, errorKind, disableForSession: true));
         var starts = 0;
         using var provider = Provider(() =>
         {

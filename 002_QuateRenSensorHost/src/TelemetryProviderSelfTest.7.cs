@@ -283,7 +283,7 @@ internal static partial class TelemetryProviderSelfTest
         string health = "healthy", string? serial = null,
         IReadOnlyList<string>? memberSerials = null, params string[] letters)
         => new(number, name, letters, 20, health, bus, media, 1000d, serial,
-            UniqueId: null, MemberSerials: memberSerials, MemberDisks: null);
+            PhysicalLocation: null, ProvenMemberSerialNumbers: memberSerials, ProvenMembers: null);
 
     internal static SmartMember CreateSmartMember(string serial, string model,
         bool rotational, string state = "healthy", double? life = null,

@@ -15,7 +15,7 @@ public sealed record WinDisk(
     string? BusType,
     string? MediaType,
     double? TotalSpaceGB,
-    string? SerialNumber,
+    string? SerialNumber = null,
     string? PhysicalLocation = null,
     IReadOnlyList<string>? ProvenMemberSerialNumbers = null,
     IReadOnlyList<SmartMember>? ProvenMembers = null,
