@@ -87,6 +87,192 @@ public sealed class GridEngine
         _orbPx = initialOrbPx;
     }
 
+    /// <summary>
+    /// One tick: reads everything from <paramref name="env"/> and returns the commands to run, in
+    /// order. A learned formation is applied once the foreground app has held focus for
+    /// FocusDebounceMs and no orb is being dragged; an app with no rule arms the step-aside dodge
+    /// and is recorded once as met.
+    /// </summary>
+    public List<GridCommand> ReconcileGrid(GridEnv env)
+    {
+        var cmds = new List<GridCommand>();
+        if (env.Screens.Count == 0) return cmds;
+        var now = env.UtcNow;
+        _orbPx = env.ConfigOrbPx > 0 ? env.ConfigOrbPx : MeasureOrbSize(env.Orbs);
+        if (!env.AutomationEnabled)
+        {
+            Remember(env);
+            return cmds;
+        }
+
+        // A changed monitor layout invalidates whatever was applied for the old one.
+        var gridSig = string.Join(";", env.Screens.Select(s => $"{s.X},{s.Y},{s.Width},{s.Height}"));
+        if (_lastGridSig.Length > 0 && gridSig != _lastGridSig)
+        {
+            cmds.Add(new GridCommand.Log("screens changed - formations are re-applied"));
+            _appliedFor = null;
+        }
+        _lastGridSig = gridSig;
+
+        // Orbs that appear after startup get a grace period before a formation moves them.
+        var ids = env.Orbs.Select(o => o.Id).ToHashSet(StringComparer.Ordinal);
+        if (!_startupAdopted) _startupAdopted = true;
+        else if (_prevOrbIds != null && ids.Any(id => !_prevOrbIds.Contains(id)))
+            _newbornUntil = now.AddMilliseconds(NewbornGraceMs);
+
+        // An orb that moved where nothing of ours sent it is being dragged; automation waits for it to settle.
+        foreach (var orb in env.Orbs)
+        {
+            if (!_lastRects.TryGetValue(orb.Id, out var last) || (last.X == orb.X && last.Y == orb.Y)) continue;
+            if (_inFlight.TryGetValue(orb.Id, out var until) && now < until) continue;
+            _dragSince = now;
+            // A dodged orb the user moves stays where it was put.
+            if (_dodgeHome.Remove(orb.Id)) _episodeMoved.Add(orb.Id);
+        }
+        if (_dragSince is { } drag && (now - drag).TotalMilliseconds >= SettleMs) _dragSince = null;
+
+        // A fresh click on one of our orbs is the user handling it, so nothing dodges away from it.
+        if (env.Click is { } click && click.Time.Ticks != _clickSeen && (now - click.Time).TotalMilliseconds <= ClickWitnessMs)
+        {
+            _clickSeen = click.Time.Ticks;
+            if (click.InsideModuleRect) _dodgePending = null;
+        }
+
+        var key = DeriveAppKey(env, cmds, out var isOurs);
+        if (!isOurs && key.Length > 0 && key != _lastFg)
+        {
+            _lastFg = key;
+            _fgSince = now;
+            _fgPending = true;
+        }
+        var effective = _lastFg;
+
+        if (env.SaveFlag != null) Learn(env, cmds);
+        if (env.ForgetFlag != null && _learnFor.Length > 0)
+        {
+            Rules.Apps.Remove(_learnFor);
+            foreach (var form in Rules.Formations.Keys.Where(k => k.Equals("app:" + _learnFor, StringComparison.OrdinalIgnoreCase)
+                || k.StartsWith("app:" + _learnFor + "@", StringComparison.OrdinalIgnoreCase)).ToList())
+                Rules.Formations.Remove(form);
+            cmds.Add(new GridCommand.Log($"forget: {_learnFor} no longer has a formation"));
+            cmds.Add(new GridCommand.SaveRules());
+            _appliedFor = null;
+        }
+        if (env.ReleaseFlag != null)
+        {
+            _appliedFor = null;
+            _noRuleFor = "";
+            _arrangingUntil = null;
+            cmds.Add(new GridCommand.Log("release: the arrangement is let go"));
+        }
+        if (env.FitFlag != null) Fit(env, cmds);
+        if (env.TidySaveFlag != null)
+        {
+            Fit(env, cmds);
+            cmds.Add(new GridCommand.SaveHand());
+        }
+        if (env.ApplyFlag != null)
+        {
+            _appliedFor = null;
+            _fgPending = false;
+        }
+
+        var settled = !_fgPending || (now - _fgSince).TotalMilliseconds >= FocusDebounceMs;
+        var quiet = _dragSince == null && !(_newbornUntil is { } newborn && now < newborn);
+        if (effective.Length > 0 && settled && quiet)
+        {
+            _fgPending = false;
+            _learnFor = BaseOf(effective);
+            var resolved = Resolve(effective, env.Screens.Count, cmds, env.Screens);
+            if (resolved is { } found)
+            {
+                if (_appliedFor != effective)
+                {
+                    var (_, _, monTag) = SplitKey(effective);
+                    int? gather = null, from = null;
+                    if (found.Item3 >= 0)
+                    {
+                        gather = MonIndex(monTag) - 1;
+                        from = found.Item3;
+                        _gatheredMon = gather.Value;
+                    }
+                    cmds.Add(new GridCommand.Log($"arrange: {effective} -> {found.Item2}"));
+                    var changed = ApplyFormation(found.Item1, env, cmds, out _, gather, from);
+                    _appliedFor = effective;
+                    _noRuleFor = "";
+                    if (changed > 0) _arrangingUntil = now.AddMilliseconds(ArrangeIdleMs);
+                }
+            }
+            else if (_appliedFor != effective)
+            {
+                // The desktop never dodges, so it never becomes the no-rule context that re-arms it.
+                _appliedFor = effective;
+                if (!effective.Equals("desktop", StringComparison.OrdinalIgnoreCase))
+                {
+                    _noRuleFor = effective;
+                    ArmDodge(env, effective);
+                    var met = BaseOf(effective);
+                    if (!Rules.Met.ContainsKey(met))
+                    {
+                        Rules.Met[met] = effective;
+                        cmds.Add(new GridCommand.FirstSight(met, effective));
+                    }
+                }
+            }
+        }
+
+        DodgeLifecycle(env, cmds, effective);
+        if (_dodgeEpisodes.Count == 0) _episodeMoved.Clear();
+        Remember(env);
+        return cmds;
+    }
+
+    private void Remember(GridEnv env)
+    {
+        _prevOrbIds = env.Orbs.Select(o => o.Id).ToHashSet(StringComparer.Ordinal);
+        _lastRects.Clear();
+        foreach (var orb in env.Orbs) _lastRects[orb.Id] = (orb.X, orb.Y);
+    }
+
+    /// <summary>Saves the visible orbs where they stand as the formation for the app in focus.</summary>
+    private void Learn(GridEnv env, List<GridCommand> cmds)
+    {
+        if (_learnFor.Length == 0)
+        {
+            cmds.Add(new GridCommand.Log("save: no app in focus to learn for"));
+            return;
+        }
+        var name = "app:" + _learnFor;
+        var cast = env.Orbs.Where(o => o.Visible && !o.Pinned).ToList();
+        var form = new GridFormation
+        {
+            Cast = cast.Select(o => o.Id).ToList(),
+            Place = cast.ToDictionary(o => o.Id, o => o.X + "," + o.Y),
+        };
+        foreach (var orb in cast.Where(o => o.SizePx != _orbPx)) form.Size[orb.Id] = orb.SizePx;
+        Rules.Formations[name + TopoTag(env.Screens.Count)] = form;
+        Rules.Apps[_learnFor] = name;
+        _appliedFor = _lastFg;
+        cmds.Add(new GridCommand.Log($"save: {name} learned with {cast.Count} orb(s)"));
+        cmds.Add(new GridCommand.SaveRules());
+    }
+
+    /// <summary>Resizes the visible orbs uniformly to fit where they stand.</summary>
+    private void Fit(GridEnv env, List<GridCommand> cmds)
+    {
+        var slots = env.Orbs.Where(o => o.Visible && !o.Pinned).Select(o => (o.Id, o.X, o.Y, o.Mon)).ToList();
+        if (slots.Count == 0) return;
+        var (px, spots) = FitFormationUniform(slots, _orbPx, env.Screens, AutoSizeMinPx, AutoSizeMaxPx, MarginPx);
+        if (px <= 0) return;
+        foreach (var (id, (x, y)) in spots)
+        {
+            cmds.Add(new GridCommand.Move(id, x, y, px, ScreenAt(x + px / 2, y + px / 2, env.Screens)));
+            _expected[id] = (x, y);
+            _inFlight[id] = env.UtcNow.AddMilliseconds(FlightMs);
+        }
+        cmds.Add(new GridCommand.Log($"fit: {spots.Count} orb(s) at {px}px"));
+    }
+
     public static string TopoTag(int screenCount) => "@" + screenCount + "m";
 
     /// <summary>

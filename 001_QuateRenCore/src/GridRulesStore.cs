@@ -20,6 +20,66 @@ public static class GridRulesStore
     public static string PortPath => IncumbentPath;
 
     /// <summary>
+    /// Reads the store Save writes. A missing or unreadable store gives empty rules; records this
+    /// version does not know are kept raw in Extra so the next Save writes them back.
+    /// </summary>
+    public static GridRules Load()
+    {
+        var rules = new GridRules();
+        var text = AtomicFile.TryReadAllText(IncumbentPath);
+        if (string.IsNullOrWhiteSpace(text)) return rules;
+        JsonObject root;
+        try
+        {
+            if (JsonNode.Parse(text) is not JsonObject parsed) return rules;
+            root = parsed;
+        }
+        catch (JsonException)
+        {
+            return rules;
+        }
+        foreach (var (key, node) in root)
+        {
+            switch (key)
+            {
+                case "note" or "schema":
+                    break;
+                case "formations" when node is JsonObject formations:
+                    foreach (var (name, value) in formations)
+                        if (value is JsonObject form) rules.Formations[name] = ReadFormation(form);
+                    break;
+                case "apps" when node is JsonObject apps:
+                    foreach (var (name, value) in apps)
+                        if (value is JsonValue v && v.TryGetValue<string>(out var formation)) rules.Apps[name] = formation;
+                    break;
+                case "met" when node is JsonObject met:
+                    foreach (var (name, value) in met)
+                        if (value is JsonValue v && v.TryGetValue<string>(out var seen)) rules.Met[name] = seen;
+                    break;
+                default:
+                    if (node is not null) rules.Extra[key] = node.ToJsonString();
+                    break;
+            }
+        }
+        return rules;
+    }
+
+    private static GridFormation ReadFormation(JsonObject form)
+    {
+        var result = new GridFormation
+        {
+            Cast = (form["cast"] as JsonArray ?? []).OfType<JsonValue>()
+                .Select(v => v.TryGetValue<string>(out var id) ? id : null).OfType<string>().ToList(),
+            Place = new(),
+        };
+        foreach (var (id, value) in form["place"] as JsonObject ?? [])
+            if (value is JsonValue v && v.TryGetValue<string>(out var place)) result.Place[id] = place;
+        foreach (var (id, value) in form["size"] as JsonObject ?? [])
+            if (value is JsonValue v && v.TryGetValue<int>(out var size)) result.Size[id] = size;
+        return result;
+    }
+
+    /// <summary>
     /// Indented JSON write in a fixed key order.
     /// </summary>
     public static bool Save(GridRules rules)
