@@ -4,19 +4,10 @@ namespace QuateRen.Tests;
 
 public class FrameTests
 {
-    static (int Exit, string Output) Capture(Func<int> run)
-    {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try { return (run(), writer.ToString()); }
-        finally { Console.SetOut(original); }
-    }
-
     [Fact]
     public void GameFrameChecksPass()
     {
-        var (exit, output) = Capture(GameFrameChecks.Run);
+        var (exit, output) = TestEnvironment.Capture(GameFrameChecks.Run);
         Assert.DoesNotContain("FAIL ", output);
         Assert.Equal(0, exit);
         Assert.Contains("RESULT 90/90", output);
@@ -25,7 +16,7 @@ public class FrameTests
     [Fact]
     public void DisplayFrameChecksPass()
     {
-        var (exit, output) = Capture(DisplayFrameCounterSelfTest.Run);
+        var (exit, output) = TestEnvironment.Capture(DisplayFrameCounterSelfTest.Run);
         Assert.DoesNotContain("FAIL ", output);
         Assert.Equal(0, exit);
     }
@@ -33,7 +24,7 @@ public class FrameTests
     [Fact]
     public void ProbeWithoutAdministratorReportsUnavailable()
     {
-        var (exit, output) = Capture(() => DisplayFrameCounterSelfTest.Probe(1, elevated: false));
+        var (exit, output) = TestEnvironment.Capture(() => DisplayFrameCounterSelfTest.Probe(1, elevated: false));
         Assert.Equal(1, exit);
         Assert.Contains("\"state\":\"unavailable\"", output);
     }

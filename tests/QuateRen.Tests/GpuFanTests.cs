@@ -6,19 +6,10 @@ namespace QuateRen.Tests;
 
 public class GpuFanTests
 {
-    static (int Exit, string Output) Capture(Func<int> run)
-    {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try { return (run(), writer.ToString()); }
-        finally { Console.SetOut(original); }
-    }
-
     [Fact]
     public void GpuFanTransactionChecksPass()
     {
-        var (exit, output) = Capture(GpuFanControlChecks.Run);
+        var (exit, output) = TestEnvironment.Capture(GpuFanControlChecks.Run);
         Assert.DoesNotContain("FAIL ", output);
         Assert.Equal(0, exit);
     }
@@ -26,7 +17,7 @@ public class GpuFanTests
     [Fact]
     public void AmdCapabilityAndCompatibilityChecksPass()
     {
-        var (exit, output) = Capture(AmdFanCapabilityChecks.Run);
+        var (exit, output) = TestEnvironment.Capture(AmdFanCapabilityChecks.Run);
         Assert.DoesNotContain("FAIL ", output);
         Assert.Equal(0, exit);
         var failures = new List<string>();
@@ -37,7 +28,7 @@ public class GpuFanTests
     [Fact]
     public void WorkerWithoutAdlxAnswersWithADisablingFailure()
     {
-        var (exit, output) = Capture(AmdWorker.Run);
+        var (exit, output) = TestEnvironment.Capture(AmdWorker.Run);
         Assert.Equal(1, exit);
         var response = JsonSerializer.Deserialize<AmdWorkerResponse>(output, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         Assert.Equal("unsupported-missing-adlx", response.ErrorKind);

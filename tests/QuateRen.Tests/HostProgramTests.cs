@@ -70,12 +70,7 @@ public class HostProgramTests
     [Fact]
     public void TelemetrySelfTestFailsOnlyTheWindowsPowerShellFixture()
     {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try { TelemetryProviderSelfTest.Run(); }
-        finally { Console.SetOut(original); }
-        var failures = writer.ToString().Split('\n').Where(l => l.StartsWith("FAIL ")).Select(l => l.Trim());
+        var failures = TestEnvironment.Capture(TelemetryProviderSelfTest.Run).Output.Split('\n').Where(l => l.StartsWith("FAIL ")).Select(l => l.Trim());
         Assert.Equal(["FAIL smartctl runner fixture is available"], failures);
     }
 }

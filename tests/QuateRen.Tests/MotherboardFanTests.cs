@@ -7,15 +7,8 @@ public class MotherboardFanTests
 {
     static (int Exit, string[] Failures) Run(Func<int> run)
     {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try
-        {
-            int exit = run();
-            return (exit, writer.ToString().Split('\n').Where(l => l.StartsWith("FAIL ")).Select(l => l.Trim()).ToArray());
-        }
-        finally { Console.SetOut(original); }
+        var (exit, output) = TestEnvironment.Capture(run);
+        return (exit, output.Split('\n').Where(l => l.StartsWith("FAIL ")).Select(l => l.Trim()).ToArray());
     }
 
     [Fact]

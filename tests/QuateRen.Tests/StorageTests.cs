@@ -32,11 +32,8 @@ public class StorageTests
     [Fact]
     public void WindowsStorageProviderChecksPass()
     {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try { Assert.Equal(0, WindowsStorageProviderChecks.Run()); }
-        finally { Console.SetOut(original); }
-        Assert.DoesNotContain("FAIL", writer.ToString());
+        var (exit, output) = TestEnvironment.Capture(WindowsStorageProviderChecks.Run);
+        Assert.Equal(0, exit);
+        Assert.DoesNotContain("FAIL", output);
     }
 }

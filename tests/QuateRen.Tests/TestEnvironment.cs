@@ -10,6 +10,16 @@ internal static class TestEnvironment
 {
     internal static readonly string Root = Path.Combine(Path.GetTempPath(), "quateren-tests-" + Environment.ProcessId);
 
+    /// <summary>Runs a self-test entry point and returns its exit code and what it printed.</summary>
+    internal static (int Exit, string Output) Capture(Func<int> run)
+    {
+        var writer = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(writer);
+        try { return (run(), writer.ToString()); }
+        finally { Console.SetOut(original); }
+    }
+
     [ModuleInitializer]
     internal static void Initialize()
     {
