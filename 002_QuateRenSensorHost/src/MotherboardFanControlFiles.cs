@@ -163,7 +163,12 @@ internal static class MotherboardFanControlFiles
         && ProtectedAcl.IsProtectedDirectory(sensorRoot, null)
         && ProtectedAcl.IsProtectedDirectory(data, reader);
 
-    internal static bool HasProtectedDescriptor(FileSystemSecurity security, SecurityIdentifier reader)
+    /// <summary>
+    /// The protected descriptor rule: inheritance blocked, owned by Administrators or SYSTEM, and
+    /// only explicit Allow rules granting both full control, plus read access for <paramref name="reader"/>.
+    /// With no reader, no third identity may appear.
+    /// </summary>
+    internal static bool HasProtectedDescriptor(FileSystemSecurity security, SecurityIdentifier? reader)
     {
         SecurityIdentifier administrators = new(WellKnownSidType.BuiltinAdministratorsSid, null);
         SecurityIdentifier localSystem = new(WellKnownSidType.LocalSystemSid, null);
@@ -189,7 +194,7 @@ internal static class MotherboardFanControlFiles
                 if (rule.FileSystemRights != FileSystemRights.FullControl) return false;
                 systemPresent = true;
             }
-            else if (rule.IdentityReference.Equals(reader))
+            else if (reader is not null && rule.IdentityReference.Equals(reader))
             {
                 const FileSystemRights exactReaderRights = FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize;
                 if ((rule.FileSystemRights & ~exactReaderRights) != 0 || (rule.FileSystemRights & FileSystemRights.ReadData) == 0) return false;
@@ -200,7 +205,7 @@ internal static class MotherboardFanControlFiles
                 return false;
             }
         }
-        return administratorsPresent && systemPresent && readerPresent;
+        return administratorsPresent && systemPresent && (reader is null || readerPresent);
     }
 
     internal static JsonDocument ParseObject(string text, int maximumBytes)

@@ -101,10 +101,8 @@ internal sealed class MotherboardFanHostSession : IDisposable
         try
         {
             var commandsPath = CrystalPaths.Runtime("commands.json");
-            string? commands = null;
-            if (File.Exists(commandsPath))
-                using (var stream = new FileStream(commandsPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    commands = MotherboardFanControlFiles.ReadBounded(stream, MotherboardFanControlFiles.MaximumRequestBytes);
+            string? commands = File.Exists(commandsPath)
+                ? ReadProtected(commandsPath, MotherboardFanControlFiles.MaximumRequestBytes) : null;
             var percents = sensors.Where(s => s.SensorType == "Control" && s.Value is { } v && float.IsFinite(v))
                 .GroupBy(s => s.SensorIdentifier, StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => (double)g.First().Value!.Value, StringComparer.Ordinal);
@@ -165,10 +163,11 @@ internal sealed class MotherboardFanHostSession : IDisposable
         return baseline.Identity.AssemblySha256 is Nct6687DrFanAdapter.LegacyLibrarySha256 or Nct6687DrFanAdapter.PreviousLibrarySha256;
     }
 
-    private static string ReadProtected(string path)
+    /// <summary>Reads a fan document that its writer may be replacing at that moment, within its size bound.</summary>
+    internal static string ReadProtected(string path, int maximumBytes = MotherboardFanControlFiles.MaximumProtectedBytes)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return MotherboardFanControlFiles.ReadBounded(stream, MotherboardFanControlFiles.MaximumProtectedBytes);
+        return MotherboardFanControlFiles.ReadBounded(stream, maximumBytes);
     }
 
     public void Dispose()

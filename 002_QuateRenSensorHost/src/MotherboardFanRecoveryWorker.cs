@@ -124,14 +124,13 @@ internal static class MotherboardFanRecoveryWorker
             string executable = Environment.ProcessPath ?? throw new IOException("The guardian executable is unknown.");
             var self = GpuFanRecovery.CurrentProcess();
             string selfSha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(executable)));
-            string Read(string leaf)
-            {
-                using var stream = new FileStream(Path.Combine(directory, leaf), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                return MotherboardFanControlFiles.ReadBounded(stream, MotherboardFanControlFiles.MaximumProtectedBytes);
-            }
             JsonObject? ReadObject(string leaf)
             {
-                try { return FanRecordRetry.Read(() => JsonNode.Parse(Read(leaf))!.AsObject(), () => Thread.Sleep(50)); }
+                try
+                {
+                    return FanRecordRetry.Read(() => JsonNode.Parse(
+                        MotherboardFanHostSession.ReadProtected(Path.Combine(directory, leaf)))!.AsObject(), () => Thread.Sleep(50));
+                }
                 catch (FileNotFoundException) { return null; }
             }
             void Status(string state, string epoch, string detail) => MotherboardFanControlFiles.WriteAtomic(directory, MotherboardFanControlFiles.Guardian,

@@ -96,30 +96,6 @@ internal static class ProtectedAcl
     /// Inheritance blocked, owned by Administrators or SYSTEM, and only explicit Allow rules:
     /// full control for both, plus read-and-execute for <paramref name="reader"/> when given.
     /// </summary>
-    internal static bool IsProtectedDirectory(DirectorySecurity security, SecurityIdentifier? reader)
-    {
-        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        var owner = security.GetOwner(typeof(SecurityIdentifier));
-        if (!security.AreAccessRulesProtected || owner is null || (!owner.Equals(administrators) && !owner.Equals(system)))
-            return false;
-        bool administratorsPresent = false, systemPresent = false, readerPresent = false;
-        foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
-        {
-            if (rule.IsInherited || rule.AccessControlType != AccessControlType.Allow) return false;
-            if (rule.IdentityReference.Equals(administrators) || rule.IdentityReference.Equals(system))
-            {
-                if (rule.FileSystemRights != FileSystemRights.FullControl) return false;
-                if (rule.IdentityReference.Equals(administrators)) administratorsPresent = true; else systemPresent = true;
-            }
-            else if (reader is not null && rule.IdentityReference.Equals(reader))
-            {
-                const FileSystemRights readerRights = FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize;
-                if ((rule.FileSystemRights & ~readerRights) != 0 || (rule.FileSystemRights & FileSystemRights.ReadData) == 0) return false;
-                readerPresent = true;
-            }
-            else return false;
-        }
-        return administratorsPresent && systemPresent && (reader is null || readerPresent);
-    }
+    internal static bool IsProtectedDirectory(DirectorySecurity security, SecurityIdentifier? reader) =>
+        MotherboardFanControlFiles.HasProtectedDescriptor(security, reader);
 }
