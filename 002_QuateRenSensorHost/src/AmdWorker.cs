@@ -199,6 +199,7 @@ internal static class AmdWorker
         private readonly nint _library, _mapping, _performance;
         private readonly string? _version;
         private readonly List<nint> _gpus = [];
+        private IReadOnlyList<WindowsPciDevice>? _displays;
         internal nint System { get; }
 
         private Session(nint library, nint system, nint mapping, nint performance, string? version)
@@ -290,7 +291,8 @@ internal static class AmdWorker
                 if (Marshal.GetDelegateForFunctionPointer<AdapterIndexOut>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(_mapping), 3 * IntPtr.Size))
                         (_mapping, gpu, out int adapterIndex) == 0) sample.AdlAdapterIndex = adapterIndex;
             }
-            else if (WindowsPciIdentity.Match(WindowsPciIdentity.ReadPresentDisplays(), sample.PnpId) is { } pci)
+            // The Windows display list is read once per session, as the hardware-library provider does.
+            else if (WindowsPciIdentity.Match(_displays ??= WindowsPciIdentity.ReadPresentDisplays(), sample.PnpId) is { } pci)
             {
                 (sample.PnpId, sample.PciBus, sample.PciDevice, sample.PciFunction) = (pci.PnpId, pci.Bus, pci.Device, pci.Function);
                 sample.PciIdentityFromWindows = true;
