@@ -84,6 +84,9 @@ public static class AtomicFile
             lock (QueueGate) { if (PendingOrder.Count == 0) break; }
             if (!DrainOne()) break;
         }
+
+        // The worker may have dequeued the last path and still be writing it; it holds WriteGate until done.
+        lock (WriteGate) { }
     }
 
     private static bool DrainOne()
