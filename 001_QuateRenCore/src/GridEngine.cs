@@ -182,7 +182,7 @@ public sealed class GridEngine
         if (effective.Length > 0 && settled && quiet)
         {
             _fgPending = false;
-            _learnFor = BaseOf(effective);
+            _learnFor = SplitKey(effective).Item1;
             var resolved = Resolve(effective, env.Screens.Count, cmds, env.Screens);
             if (resolved is { } found)
             {
@@ -211,7 +211,7 @@ public sealed class GridEngine
                 {
                     _noRuleFor = effective;
                     ArmDodge(env, effective);
-                    var met = BaseOf(effective);
+                    var met = SplitKey(effective).Item1;
                     if (!Rules.Met.ContainsKey(met))
                     {
                         Rules.Met[met] = effective;

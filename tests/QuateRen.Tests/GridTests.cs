@@ -51,6 +51,11 @@ public class GridTests
         var returns = grid.ReconcileGrid(Env(3000, Desktop, moved, editorOpen: false)).OfType<GridCommand.Return>().ToList();
         Assert.Equal([new GridCommand.Return("CPU", 100, 100, 200, 0), new GridCommand.Return("GPU", 400, 100, 200, 0)], returns);
         Assert.Empty(grid.WatchedHwnds);
+        // The same app floating, then maximized, is met once under its process name.
+        var floating = new GridForeground(555, "blender", "GHOST_WindowClass", "scene", false, false, [1200, 300, 1700, 800], Hwnd: 88);
+        var sights = new[] { (4000, floating), (4700, floating), (5000, floating with { IsZoomed = true }), (5700, floating with { IsZoomed = true }) }
+            .SelectMany(t => grid.ReconcileGrid(Env(t.Item1, t.Item2, moved, editorOpen: false))).OfType<GridCommand.FirstSight>();
+        Assert.Equal([new GridCommand.FirstSight("blender", "blender$M1")], sights);
     }
 
     [Fact]
