@@ -27,7 +27,7 @@ internal static class WindowsDiskReliability
 
         // The serial must be the one the inventory named, so a renumbered disk never lends its health.
         var descriptor = Query(device, BuildQuery(StorageDeviceProperty, 0), 1024);
-        int serialOffset = descriptor is { Length: >= 24 } ? BitConverter.ToInt32(descriptor, 20) : 0;
+        int serialOffset = descriptor is { Length: >= 28 } ? BitConverter.ToInt32(descriptor, 24) : 0;
         string serial = serialOffset > 0 && serialOffset < descriptor!.Length
             ? Encoding.ASCII.GetString(descriptor, serialOffset, Array.IndexOf(descriptor, (byte)0, serialOffset) is var end and > 0
                 ? end - serialOffset : descriptor.Length - serialOffset).Trim() : "";
