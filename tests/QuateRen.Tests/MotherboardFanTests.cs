@@ -22,9 +22,11 @@ public class MotherboardFanTests
     [Fact]
     public void GuardianChecksPassExceptThePowerShellProcessBlock()
     {
-        var (_, failures) = Run(MotherboardFanRecoveryChecks.Run);
+        var (_, output) = TestEnvironment.Capture(MotherboardFanRecoveryChecks.Run);
         // The real-process proof starts Windows PowerShell, which this machine does not have.
-        Assert.All(failures, f => Assert.StartsWith("FAIL motherboard guardian real isolated process proof completed", f));
+        Assert.StartsWith("FAIL motherboard guardian real isolated process proof completed",
+            Assert.Single(output.Split('\n'), l => l.StartsWith("FAIL ")));
+        Assert.Contains("Motherboard fan recovery guardian: 103/104 passed;", output);
     }
 
     [Fact]
