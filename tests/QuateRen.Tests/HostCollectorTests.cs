@@ -16,34 +16,6 @@ public class HostCollectorTests
         Environment.SetEnvironmentVariable("LHM_STANDIN_FILE", RepoFile("stubs/data/lhm.json"));
 
     [Fact]
-    public void CollectorChainPublishesTheStandInValues()
-    {
-        using var lhm = new LhmTelemetryProvider(enableAmdGpu: false);
-        var polled = lhm.Poll();
-        var sensors = TelemetryMerger.Merge(polled, new TelemetryProviderSnapshot(), DateTime.UtcNow);
-        foreach (var sensor in sensors) Sanitize.ClampRawSensor(sensor);
-        var health = SnapshotHealth.Evaluate(sensors, lhm.UpdateFailures.SnapshotActive());
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sensors.snapshot.json");
-        var result = SnapshotWriter.WriteDetailed(path, new SensorSnapshot
-        {
-            Host = new HostInfo { Mode = "standard", LhmBackend = lhm.Backend },
-            Ok = health.Ok, Error = health.Error, Sensors = sensors,
-        });
-        Assert.True(result.Success, result.Message);
-
-        var json = JsonNode.Parse(File.ReadAllText(path))!;
-        Assert.True((bool)json["ok"]!);
-        Assert.Equal("standard", (string?)json["host"]!["mode"]);
-        var rows = json["sensors"]!.AsArray();
-        Assert.Contains(rows, r => (string?)r!["SensorIdentifier"] == "/intelcpu/0/temperature/0" && (double)r["Value"]! == 47.5);
-        Assert.Contains(rows, r => (string?)r!["SensorIdentifier"] == "/gpu-nvidia/0/fan/1" && (double)r["Value"]! == 0);
-        Assert.Contains(rows, r => (string?)r!["HardwareIdentifier"] == "/ram");
-        // Storage is kept off in the library settings, so the stand-in's drive node is not read.
-        Assert.DoesNotContain(rows, r => (string?)r!["HardwareIdentifier"] == "/nvme/0");
-        Assert.Equal(100, Assert.Single(polled.CpuThermalLimits).MaximumC);
-    }
-
-    [Fact]
     public void HostSelfChecksPass()
     {
         Assert.Equal(0, HardwareUpdateFailureTrackerSelfTest.Run());

@@ -41,6 +41,11 @@ public class HostProgramTests
             (bool)snapshot["host"]!["elevated"]!, (bool)snapshot["ok"]!));
         var convenience = snapshot["convenience"]!;
         Assert.Equal(47.5, (double)convenience["cpu"]!["packageTempC"]!);
+        Assert.Equal(100, (double)convenience["cpu"]!["thermalLimit"]!["maximumC"]!);
+        var rows = snapshot["sensors"]!.AsArray();
+        Assert.Contains(rows, r => (string?)r!["SensorIdentifier"] == "/gpu-nvidia/0/fan/1" && (double)r["Value"]! == 0);
+        // Storage is kept off in the library settings, so the stand-in's drive node is not read.
+        Assert.DoesNotContain(rows, r => (string?)r!["HardwareIdentifier"] == "/nvme/0");
         Assert.Equal("NVIDIA GeForce RTX 4070", (string)convenience["gpus"]![0]!["name"]!);
         Assert.Equal(32, (double)convenience["memory"]!["totalGB"]!);
         Assert.Equal(3, convenience["storage"]!.AsArray().Count);
