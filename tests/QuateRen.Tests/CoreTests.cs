@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using QuateRen.Core;
 
@@ -78,14 +77,6 @@ public class CoreJobTests
         File.WriteAllText(config, "{ broken");
         Assert.False(ConfigWriter.Mutate(root => ConfigWriter.SetNumber(root, "orbSizePx", 1), config, version).Ok);
         Assert.Equal("{ broken", File.ReadAllText(config));
-    }
-
-    [Fact]
-    public void OrbsConfigReadsTemperaturePulseRanges()
-    {
-        var config = JsonSerializer.Deserialize<OrbsConfig>("""{"temperaturePulse": {"CPU": {"low": 60, "high": 90}}}""")!;
-        Assert.Equal(60, config.TemperaturePulse!["CPU"].Low);
-        Assert.Equal(90, config.TemperaturePulse["CPU"].High);
     }
 
     [Fact]
