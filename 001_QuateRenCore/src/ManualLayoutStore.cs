@@ -186,9 +186,9 @@ public static class ManualLayoutStore
         {
             // Directly mutate the SAVED JSON node only.
             sizes[id] = Math.Round(size, 2);
-            // Geometry is only rewritten while locked, so an unlocked file gains remembered sizes
-            // but never orbs.
-            if (locked && root["orbs"] is JsonObject orbs)
+            // Geometry is only rewritten while locked and for sizes within the locked range, so an
+            // unlocked file gains remembered sizes but never orbs.
+            if (locked && size >= 100 && root["orbs"] is JsonObject orbs)
             {
                 // Staged geometry replaces the whole saved entry; otherwise only the size of an
                 // existing saved orb is updated.

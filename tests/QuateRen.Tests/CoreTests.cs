@@ -19,6 +19,13 @@ public class CoreSelfTests
         var report = ManualLayoutStoreSelfTest.Run();
         Assert.True(report.Failed == 0, string.Join("\n", report.Lines));
         Assert.Equal(3, report.Passed);
+        // A remembered size below the locked range leaves the locked geometry loadable.
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "manual-layout.json");
+        Assert.True(ManualLayoutStore.SaveLockedAt(path, [new("cpu", new ManualOrbGeometry(10, 20, 150))]));
+        Assert.True(ManualLayoutStore.SaveSizes(new Dictionary<string, double> { ["cpu"] = 90 }, new Dictionary<string, ManualOrbGeometry>(), path));
+        Assert.True(ManualLayoutStore.TryReadLockedSnapshot(path, out ManualLayoutSnapshot snapshot));
+        Assert.Equal(new ManualOrbGeometry(10, 20, 150), snapshot.Orbs["cpu"]);
+        Assert.Equal(90, ManualLayoutStore.PreferredSizes(path)["cpu"]);
     }
 
     [Fact]
