@@ -11,6 +11,6 @@ internal static partial class TelemetryProviderSelfTest
     /// </summary>
     private static Convenience BuildOffline(List<RawSensor> sensors, bool includeSmartMembers = false)
     {
-        return ConvenienceBuilder.BuildWithWindowsInventory(sensors, Array.Empty<WinDisk>(), false, null, null, null);
+        return ConvenienceBuilder.BuildWithWindowsInventory(sensors, Array.Empty<WinDisk>(), includeSmartMembers, null, null, null);
     }
 }
