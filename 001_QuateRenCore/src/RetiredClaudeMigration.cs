@@ -8,7 +8,7 @@ namespace QuateRen.Core;
 ///
 /// Correctness rationale (2026-08-20): the definitive rebase deletes the retired composite
 /// from the schema. The schema versions ORBS (GUID-keyed) — NEVER composites — so retired
-/// composites need exactly this inline cleanup (compiled-behavior plan §8 M2 step 1). It runs
+/// composites need exactly this inline cleanup. It runs
 /// on first startup of every release that drops the composite, after a timestamped backup;
 /// a marker file makes it run at most once.
 /// </summary>

@@ -230,7 +230,7 @@ internal static partial class TelemetryProviderSelfTest
             !SensorSnapshotAcceptance.IsUnsupportedIntelPackagePowerZeroPlaceholder("Cpu",
                 "/intelcpu/0", "Power", "CPU Cores", 0));
 
-        // NT_024: Intel exposes a headroom sensor per core ("P-Core #1 Distance to TjMax", in the
+        // Intel exposes a headroom sensor per core ("P-Core #1 Distance to TjMax", in the
         // same °C), so TjMax is derived live. 12900K default core limit is 100 °C.
         var intel = BuildOffline(
         [
@@ -261,7 +261,7 @@ internal static partial class TelemetryProviderSelfTest
         Expect("a sample-skewed core cannot drag TjMax below the true limit",
             sampleSkewedIntel.Cpu.TjMaxC == 100);
 
-        // NT_024: AMD exposes no headroom, so the limit comes from a published family table.
+        // AMD exposes no headroom, so the limit comes from a published family table.
         var amdFallback = BuildOffline([AmdTemp("AMD Ryzen 7 9800X3D 8-Core Processor")], false);
         // There is no headroom sensor here, so the limit comes from the family table and the
         // source is reported as "family".
@@ -287,7 +287,7 @@ internal static partial class TelemetryProviderSelfTest
             CpuThermalLimits.FamilyFor("AMD Ryzen 7 7800X3D 8-Core Processor") == "Ryzen 7 7800X3D" &&
             CpuThermalLimits.FamilyFor("12th Gen Intel Core i9-12900K") is null);
 
-        // NT_024: a zero-padded core name must still pair its headroom sensor.
+        // A zero-padded core name must still pair its headroom sensor.
         var pcWakeIntel = BuildOffline(
         [
             CpuTemp("12th Gen Intel Core i9-12900K", "P-Core #01", 31),

@@ -21,7 +21,7 @@ internal sealed record SensorStoreRecoveryPaths(
     string UserRoot);
 
 /// <summary>
-/// A provider-visible observation. Absence deliberately carries no identity (§5.1).
+/// A provider-visible observation. Absence deliberately carries no identity.
 /// </summary>
 internal sealed record SensorStoreRootObservation(
     string Path,
@@ -43,7 +43,7 @@ internal sealed record SensorStoreRecoveryResult(
 
 /// <summary>
 /// Injectable OS and mutation surface. Policy remains pure and testable while
-/// adapters are constructed separately (§5.1, §6.4, §10.13, §10.17).
+/// adapters are constructed separately.
 /// </summary>
 internal sealed record SensorStoreRecoveryAdapter(
     Action VerifyRegisterPayload,
@@ -93,8 +93,8 @@ internal interface ISensorStoreRecoveryLease : IDisposable
 }
 
 /// <summary>
-/// A distinguishable stop surfaced past the BlockedForReview/NeedsReview catches
-/// (§5.1): either a policy refusal (guarded disposition, task/process refusal) that
+/// A distinguishable stop surfaced past the BlockedForReview/NeedsReview catches:
+/// either a policy refusal (guarded disposition, task/process refusal) that
 /// must mark setup blocked, or a backup-rename failure that must warn instead.
 /// </summary>
 internal sealed class SensorStoreRecoveryException : Exception
