@@ -48,8 +48,8 @@ namespace QuateRen.Core
             // The upper bound is raised to WaX when the window is wider than the work area, so
             // Math.Clamp never gets max < min and the left edge wins. Example: WaX 0, WaRight
             // 1920, w 2000 gives range [0, 0].
-            int cx = (int)Math.Round(Math.Clamp((double)x, scr.WaX, Math.Max(scr.WaX, scr.WaRight - w)));
-            int cy = (int)Math.Round(Math.Clamp((double)y, scr.WaY, Math.Max(scr.WaY, scr.WaBottom - h)));
+            int cx = (int)Math.Round(Math.Clamp(x, scr.WaX, Math.Max(scr.WaX, scr.WaRight - w)));
+            int cy = (int)Math.Round(Math.Clamp(y, scr.WaY, Math.Max(scr.WaY, scr.WaBottom - h)));
             // Moved is reported only when rounding or clamping actually changed a coordinate.
             return new PlacementResult(cx, cy, idx, cx != x || cy != y);
         }

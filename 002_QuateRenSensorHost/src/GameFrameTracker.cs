@@ -55,7 +55,7 @@ internal sealed class GameFrameTracker
         _streams.Clear();
         // All buffered data is discarded, and reporting stays unavailable for five seconds after
         // the gap.
-        _gapUntil = now + (long)(5 * _frequency);
+        _gapUntil = now + 5 * _frequency;
     }
 
     internal void Start(uint pid, uint tid, string runtime, ulong swap, long qpc, bool test = false)

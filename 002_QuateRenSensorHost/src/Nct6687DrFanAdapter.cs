@@ -267,7 +267,7 @@ internal sealed class Nct6687DrFanAdapter
         {
             using var acquired = _io.Acquire();
             return CommandMatches(channel, duty) &&
-                Math.Abs((int)_io.Read(Outputs[channel.Index]) - duty) <= 1;
+                Math.Abs(_io.Read(Outputs[channel.Index]) - duty) <= 1;
         }
     }
 

@@ -116,8 +116,8 @@ internal sealed class SensorFlightRecorder : IDisposable
             ["cycle"] = _cycle,
             ["checkpoint"] = _checkpoint?.DeepClone(),
             ["firstFailure"] = _firstFailure?.DeepClone(),
-            ["startup"] = new JsonArray(_startup.Select(p => (JsonNode)p.DeepClone()).ToArray()),
-            ["events"] = new JsonArray(_events.Select(p => (JsonNode)p.DeepClone()).ToArray()),
+            ["startup"] = new JsonArray(_startup.Select(p => p.DeepClone()).ToArray()),
+            ["events"] = new JsonArray(_events.Select(p => p.DeepClone()).ToArray()),
         };
         var document = new JsonObject
         {

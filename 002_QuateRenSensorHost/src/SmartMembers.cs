@@ -339,7 +339,7 @@ public static class SmartMembers
         if (containers.Count > 0 && containers.All(e => IsSpacesBacked(e, inventory))) collection.Provider = "windows-storage";
         (collection.ReasonCode, collection.Reason) = collection.State switch
         {
-            "not-applicable" or "complete" => ((string?)null, (string?)null),
+            "not-applicable" or "complete" => (null, null),
             _ when probeUnavailable => (probe.ReasonCode, probe.Reason),
             _ when incomplete => ("array-member-inventory-incomplete", "Some array members could not be identified."),
             _ when unassigned => ("drive-identity-ambiguous", "Some physical drives could not be tied to exactly one Windows disk."),

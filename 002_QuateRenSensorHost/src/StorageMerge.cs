@@ -250,7 +250,7 @@ public static class StorageMerge
                 row.DiskNumber,
                 name,
                 letters,
-                sizeSum > 0 ? (double?)Math.Round(100d * usedSum / sizeSum, 1) : null,
+                sizeSum > 0 ? Math.Round(100d * usedSum / sizeSum, 1) : null,
                 health,
                 bus,
                 physical?.MediaType ?? "Unknown",
@@ -258,7 +258,7 @@ public static class StorageMerge
                 row.SerialNumber,
                 row.PhysicalLocation ?? physical?.PhysicalLocation,
                 UnassignedPhysicalMembers: null,
-                FreeSpaceGB: sizeSum > 0 ? (double?)Math.Round(freeSum / 1073741824d, 1) : null));
+                FreeSpaceGB: sizeSum > 0 ? Math.Round(freeSum / 1073741824d, 1) : null));
         }
         return inventory;
     }
@@ -295,7 +295,7 @@ public static class StorageMerge
             // Rows carrying physical-member data are left out of the snapshot and out of sensor
             // matching.
             if (d.UnassignedPhysicalMembers != null) continue;
-            string? usedLetters = d.Letters.Count > 0 ? string.Join(",", d.Letters) : (string?)null;
+            string? usedLetters = d.Letters.Count > 0 ? string.Join(",", d.Letters) : null;
             string name = d.Name;
             // Letters "C,D" become the suffix " (C: D:)".
             if (usedLetters != null)
