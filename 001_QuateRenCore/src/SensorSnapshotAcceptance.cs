@@ -298,8 +298,7 @@ public static class SensorSnapshotAcceptance
                 : null;
         // Missing or blank pieces are dropped: code and message give "code: message", only one
         // gives that one alone, and neither gives an empty string.
-        var detail = string.Join(": ", new[] { Piece("code"), Piece("message") }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        return detail;
+        return string.Join(": ", new[] { Piece("code"), Piece("message") }.Where(s => !string.IsNullOrWhiteSpace(s)));
     }
 
     private static string? StringProperty(JsonElement value, string name)
