@@ -251,12 +251,15 @@ public static partial class GpuFanControl
         try
         {
             var current = device.Read();
-            if (Same(current, before)) { store.Clear(); return Result(false, failure.Message + " Nothing was changed.", state); }
+            // A journal that existed before this command still holds the original settings, so it
+            // is saved back; only this command's own new journal is cleared.
+            void Unwind() { if (journal is null) store.Clear(); else store.Save(journal); }
+            if (Same(current, before)) { Unwind(); return Result(false, failure.Message + " Nothing was changed.", state); }
             if (!IsOwnedTransition(current, before, next))
                 return Conflict(pending, failure.Message + " The fan settings were changed outside this helper.");
             device.Write(before, current);
             if (!Same(device.Read(), before)) return Result(false, failure.Message + " The rollback was not confirmed; recovery is pending.", state);
-            store.Clear();
+            Unwind();
             return Result(false, failure.Message + " The partial change was rolled back.", state);
         }
         catch (GpuFanOwnershipConflictException exception) { return Conflict(pending, exception.Message); }
