@@ -53,15 +53,18 @@ internal sealed class MotherboardFanHostSession : IDisposable
                 ?? throw new InvalidDataException("The original fan settings are missing.");
             void Persist(MotherboardFanProtectedState state) => MotherboardFanControlFiles.WriteAtomic(directory,
                 MotherboardFanControlFiles.Journal, JsonSerializer.Serialize(state, MotherboardFanControlFiles.JsonOptions), sealProtected: true);
-            long guardianSequence = -1;
+            long guardianSequence = -1, guardianSequenceBefore = -1;
             bool GuardianHealthy()
             {
                 var path = Path.Combine(directory, MotherboardFanControlFiles.Guardian);
                 var status = File.Exists(path) ? JsonSerializer.Deserialize<MotherboardFanGuardianStatus>(ReadProtected(path),
                     MotherboardFanControlFiles.JsonOptions) : null;
+                // The guardian rewrites its status only every 500 ms, so a second check within one
+                // cycle sees the sequence last accepted; it is judged against the one before it.
+                bool repeated = status is not null && status.Sequence == guardianSequence;
                 bool fresh = MotherboardFanControlCore.GuardianIsFresh(status, DateTime.UtcNow, owner.ExecutableSha256, epoch,
-                    (pid, ticks) => GpuFanRecovery.Alive(new GpuFanProcess(pid, ticks)), guardianSequence);
-                if (fresh) guardianSequence = status!.Sequence;
+                    (pid, ticks) => GpuFanRecovery.Alive(new GpuFanProcess(pid, ticks)), repeated ? guardianSequenceBefore : guardianSequence);
+                if (fresh && !repeated) (guardianSequenceBefore, guardianSequence) = (guardianSequence, status!.Sequence);
                 return fresh;
             }
             IDisposable? Fence()
