@@ -144,6 +144,7 @@ internal static class MotherboardFanRecoveryWorker
             var progress = Stopwatch.StartNew();
             Stopwatch? requested = null;
             long lastOwnerSequence = -1;
+            string? lastEpoch = null;
             while (true)
             {
                 var journal = ReadObject(MotherboardFanControlFiles.Journal);
@@ -160,7 +161,15 @@ internal static class MotherboardFanRecoveryWorker
                         return 0;
                     }
                 }
-                if (!pending) { Thread.Sleep(500); continue; }
+                // Progress counts only while something is pending, and a new collector session
+                // (a new epoch) starts its owner sequence again from 0.
+                if (!pending) { progress.Restart(); Thread.Sleep(500); continue; }
+                if ((string?)journal!["epoch"] != lastEpoch)
+                {
+                    lastEpoch = (string?)journal["epoch"];
+                    lastOwnerSequence = -1;
+                    progress.Restart();
+                }
 
                 var baseline = ValidatePendingJournal(journal!, machine);
                 var owner = ReadObject(MotherboardFanControlFiles.Owner);
