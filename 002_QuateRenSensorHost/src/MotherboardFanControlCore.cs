@@ -379,8 +379,10 @@ internal sealed class MotherboardFanControlCore
             }
 
             var addingToOwned = _state.RecoveryPending;
-            // When a lease already exists, only new control IDs are captured and appended.
-            // Otherwise the whole desired set replaces the owned list and the baseline.
+            // When a lease already exists, only new control IDs are appended, but the owned IDs are
+            // passed to the capture too: the adapter captures only IDs it does not hold, and the
+            // automatic restore above may have dropped its baseline. Otherwise the whole desired
+            // set replaces the owned list and the baseline.
             var newlyOwned = desired
                 .Select(t => t.Fan.ControlId)
                 .Where(id => !addingToOwned || !_state.ControlIds.Contains(id, StringComparer.Ordinal))
@@ -389,7 +391,7 @@ internal sealed class MotherboardFanControlCore
             {
                 operation = "capture-baseline";
                 controlId = newlyOwned.Length == 1 ? newlyOwned[0] : "";
-                var baseline = _captureBaseline(newlyOwned);
+                var baseline = _captureBaseline(addingToOwned ? _state.ControlIds.Concat(newlyOwned).ToArray() : newlyOwned);
                 // The baseline is parsed and size-checked before it is persisted, so a bad capture
                 // throws here and faults without recording ownership.
                 using var _ = MotherboardFanControlFiles.ParseObject(baseline, 65536); // validate before ownership persists
