@@ -293,7 +293,8 @@ internal sealed class GameFrameCounter : IDisposable
                 Enable(DxgKrnl, [184], KernelKeywords);
             }, _kernelFrames);
         }
-        const int ProcessTraceModeRealtime = 0x00000100, ProcessTraceModeEventRecord = 0x10000000;
+        const int ProcessTraceModeRealtime = 0x00000100, ProcessTraceModeEventRecord = 0x10000000,
+            ProcessTraceModeRawTimestamp = 0x00001000;
         var callback = Marshal.GetFunctionPointerForDelegate(_callback);
         // The 448-byte block and the offsets follow the 64-bit EVENT_TRACE_LOGFILEW layout
         // (LoggerName at 8, mode at 28, record callback at 424).
@@ -304,8 +305,9 @@ internal sealed class GameFrameCounter : IDisposable
             Clear(openPointer, 448);
             Marshal.WriteIntPtr(openPointer, 8, nameHandle);
             // Event-record mode makes the callback receive EVENT_RECORD pointers, and DecodeEvent
-            // reads fields at those offsets.
-            Marshal.WriteInt32(openPointer, 28, ProcessTraceModeRealtime | ProcessTraceModeEventRecord);
+            // reads fields at those offsets. The trackers work in Stopwatch ticks, so the
+            // raw-timestamp mode keeps ETW from converting the session's QPC timestamps.
+            Marshal.WriteInt32(openPointer, 28, ProcessTraceModeRealtime | ProcessTraceModeEventRecord | ProcessTraceModeRawTimestamp);
             Marshal.WriteIntPtr(openPointer, 424, callback);
             _trace = OpenTraceW(openPointer);
             if (_trace == ulong.MaxValue) throw new InvalidOperationException("OpenTrace (" + Marshal.GetLastPInvokeError() + ")");
