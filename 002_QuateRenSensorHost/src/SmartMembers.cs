@@ -125,7 +125,7 @@ public static class SmartMembers
                     // 37% used gives 63% remaining, and 120% used gives 0.
                     remainingLife = Math.Clamp(100.0 - consumed, 0, 100);
                     if (consumed >= 100) { health = "critical"; recs.Add("NVMe endurance estimate is fully consumed"); }
-                    else if (consumed >= 90) { health = "warning"; recs.Add("NVMe endurance used: " + consumed.ToString("0.#", CultureInfo.InvariantCulture) + "%"); }
+                    else if (consumed > 90) { health = "warning"; recs.Add("NVMe endurance used: " + consumed.ToString("0.#", CultureInfo.InvariantCulture) + "%"); }
                 }
                 // Any non-zero critical_warning bitmask makes the member critical, whatever the
                 // endurance value. For example, flags of 4 are reported as "0x4".
