@@ -243,7 +243,8 @@ public static class ConfigWriter
         if (v.TryGetValue<double>(out double d)) return d;
         // Strings are parsed with the invariant culture, so "1.5" reads the same whatever the
         // locale.
-        if (v.TryGetValue<string>(out string? s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
+        if (v.TryGetValue<string>(out string? s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d) &&
+            double.IsFinite(d)) return d;
         return fallback;
     }
 
