@@ -160,7 +160,8 @@ public sealed class GridEngine
         }
         if (env.ReleaseFlag != null)
         {
-            _appliedFor = null;
+            // The arrangement stays let go until the focus changes, as after Learn.
+            _appliedFor = _lastFg;
             _noRuleFor = "";
             _arrangingUntil = null;
             cmds.Add(new GridCommand.Log("release: the arrangement is let go"));
