@@ -43,25 +43,27 @@ internal static class MotherboardFanControlChecks
                     ["schema"] = 1, ["machineKey"] = machine, ["epoch"] = epoch, ["requestId"] = Guid.NewGuid().ToString("N"),
                 },
             }.ToJsonString();
-            MotherboardFanSample Sample(DateTime at, double cpu) => new(at, cpu, 40, new Dictionary<string, double> { ["cpu"] = 40 });
+            MotherboardFanSample Sample(DateTime at, double cpu, double observed = 40) => new(at, cpu, 40, new Dictionary<string, double> { ["cpu"] = observed });
 
             Check("curve follows its published points and never falls as it warms",
                 MotherboardFanControlCore.Curve("cpu", false, 60) == 42 && MotherboardFanControlCore.Curve("cpu", false, 95) == 100 &&
                 Enumerable.Range(20, 90).All(t => MotherboardFanControlCore.Curve("chassis", true, t + 1) >= MotherboardFanControlCore.Curve("chassis", true, t)));
 
             var manual = Request(new Dictionary<string, object> { ["CPU Fan"] = "cpu", ["Pump Fan"] = -1 });
-            var first = core.Tick(manual, Sample(start.AddSeconds(1), 60), start.AddSeconds(1));
+            // The curve asks for 42 at 60 °C; from an observed 20 the ramp steps up 10 to 30.
+            var first = core.Tick(manual, Sample(start.AddSeconds(1), 60, observed: 20), start.AddSeconds(1));
             Check("a manual curve saves the original settings before its first write and ramps from the observed speed",
-                log.Count == 2 && log[0] == "capture cpu" && log[1] == "apply cpu 42 saved=True" && first.State == "awaiting-readback");
-            var second = core.Tick(manual, Sample(start.AddSeconds(2), 60), start.AddSeconds(2));
+                log.Count == 2 && log[0] == "capture cpu" && log[1] == "apply cpu 30 saved=True" && first.State == "awaiting-readback");
+            // At 47.5 °C the curve asks for 30, the level already written, so nothing is rewritten.
+            var second = core.Tick(manual, Sample(start.AddSeconds(2), 47.5), start.AddSeconds(2));
             Check("an independent readback confirms the write", second.State == "applied" && log.Count == 2);
 
             var hot = core.Tick(manual, Sample(start.AddSeconds(3), 95), start.AddSeconds(3));
             Check("95 °C latches the thermal fail-safe at full speed", hot.ThermalLatched && hardware["cpu"] == 100 && hot.State == "thermal");
-            core.Tick(manual, Sample(start.AddSeconds(4), 80), start.AddSeconds(4));
+            var warm = core.Tick(manual, Sample(start.AddSeconds(4), 80), start.AddSeconds(4));
             var cooled = core.Tick(manual, Sample(start.AddSeconds(5), 70), start.AddSeconds(5));
             Check("the latch holds above the clear point and releases at or below it",
-                saved!.ThermalLatched == false && !cooled.ThermalLatched && log.Contains("apply cpu 100 saved=True"));
+                warm.ThermalLatched && saved!.ThermalLatched == false && !cooled.ThermalLatched && log.Contains("apply cpu 100 saved=True"));
 
             confirm = false;
             var sys = Request(new Dictionary<string, object> { ["CPU Fan"] = "cpu", ["System Fan #1"] = 55 });
@@ -72,16 +74,18 @@ internal static class MotherboardFanControlChecks
                 saved!.Inhibited && !saved.RecoveryPending && hardware.Count == 0);
 
             var fresh = new MotherboardFanControlCore(
-                [new MotherboardFanChannel("CPU Fan", "cpu", "cpu-rpm")], "fixture-board", Guid.NewGuid().ToString("N"),
+                [new MotherboardFanChannel("CPU Fan", "cpu", "cpu-rpm")], "fixture-board", epoch,
                 new MotherboardFanOwner(4242, 123456, new string('C', 64)), _ => "{}", (id, percent) => hardware[id] = percent,
                 (id, percent) => hardware.GetValueOrDefault(id, -1) == percent,
                 (_, ids) => { foreach (var id in ids) hardware.Remove(id); return true; }, (_, ids) => ids.All(id => !hardware.ContainsKey(id)),
                 state => saved = state, () => new Fence(), () => true, null, machine);
             fresh.RecoverBeforeStart(start);
-            fresh.Tick(null, new MotherboardFanSample(start.AddSeconds(1), null, null, new Dictionary<string, double>()), start.AddSeconds(1));
+            fresh.Tick(Request(new Dictionary<string, object> { ["CPU Fan"] = 50 }),
+                new MotherboardFanSample(start.AddSeconds(1), 50, null, new Dictionary<string, double>()), start.AddSeconds(1));
+            var owned = hardware.GetValueOrDefault("cpu", -1) == 50;
             var stopped = fresh.Shutdown(start.AddSeconds(2));
             Check("shutdown hands every fan back to automatic and stops the session",
-                stopped.State == "stopped" && stopped.Reason == "automatic-restored" && saved!.Inhibited && !saved.RecoveryPending &&
+                owned && !hardware.ContainsKey("cpu") && stopped.State == "stopped" && stopped.Reason == "automatic-restored" && saved!.Inhibited && !saved.RecoveryPending &&
                 fresh.Tick(null, new MotherboardFanSample(start.AddSeconds(3), 50, null, new Dictionary<string, double>()), start.AddSeconds(3)).State == "blocked");
         }
         catch (Exception ex) { Check("fixture run completed: " + ex.GetType().Name + " " + ex.Message, false); }
