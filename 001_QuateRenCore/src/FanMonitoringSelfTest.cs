@@ -68,9 +68,13 @@ public static class FanMonitoringSelfTest
             catch (InvalidOperationException) { return true; }
         });
         Guarded("readiness never unlocks fan changes", () =>
-            !FanControlReadiness.Evaluate("", DateTimeOffset.UtcNow).CanChangeModes &&
-            !FanControlReadiness.Evaluate("""{"protocolVersion":1,"controllerId":"PersonalFanController","timestampUtc":"2000-01-01T00:00:00Z","health":"ok"}""",
-                DateTimeOffset.UtcNow).CanChangeModes);
+        {
+            // The status is dated at the time it is judged, so the health rule decides, not staleness.
+            var now = DateTimeOffset.UtcNow;
+            return !FanControlReadiness.Evaluate("", now).CanChangeModes &&
+                !FanControlReadiness.Evaluate($$"""{"protocolVersion":1,"controllerId":"PersonalFanController","timestampUtc":"{{now:O}}","health":"ok"}""",
+                    now).CanChangeModes;
+        });
         Guarded("native requests carry and prove their session epoch", () =>
         {
             var authority = new NativeFanControlProtocol.Authority(machine, Guid.NewGuid().ToString("N"), ["CPU Fan"]);
