@@ -9,7 +9,7 @@ internal static class GpuFanControlChecks
     /// silent no-op writes and external changes at fixed points in the write and rollback sequence.
     /// Read and Write count every call, so the checks can prove when hardware was never touched.
     /// </summary>
-    private sealed class Device(GpuFanSettings initial, GpuFanLimits limits) : IGpuFanDevice
+    internal sealed class Device(GpuFanSettings initial, GpuFanLimits limits) : IGpuFanDevice
     {
         internal GpuFanSettings Current = initial;
         internal int Reads, Writes;

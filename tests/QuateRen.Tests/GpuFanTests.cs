@@ -36,32 +36,18 @@ public class GpuFanTests
         Assert.Contains("Win32 error 126", response.Error);
     }
 
-    private sealed class RejectingDevice(GpuFanSettings current) : IGpuFanDevice
-    {
-        internal GpuFanSettings Current = current;
-        internal bool Reject;
-        public GpuFanLimits Limits { get; } = new(20, 100, 1, 25, 100, 1);
-        public bool CanRestoreFanState => true;
-        public GpuFanSettings Read() => Current;
-        public void Write(GpuFanSettings settings, GpuFanSettings? expected = null)
-        {
-            if (Reject) throw new InvalidOperationException("Fixture driver rejected request.");
-            Current = settings;
-        }
-    }
-
     [Fact]
     public void RejectedSecondModeKeepsTheOriginalSettingsForAuto()
     {
         GpuFanSettings original = new([new(30, 20), new(50, 30), new(70, 50), new(90, 80)], true);
-        var device = new RejectingDevice(original);
+        var device = new GpuFanControlChecks.Device(original, new(20, 100, 1, 25, 100, 1));
         using var store = new GpuFanStore("fixture:gpu", Directory.CreateTempSubdirectory().FullName);
         GpuFanResult Run(string mode) =>
             GpuFanControl.Execute(new GpuFanCommand("fixture:gpu", mode, Guid.NewGuid().ToString("N"), DateTime.UtcNow), DateTime.UtcNow, device, store);
         Assert.Equal("verified", Run("smart").State);
-        device.Reject = true;
+        device.FailAllWrites = true;
         Assert.Contains("Nothing was changed", Run("full").Detail);
-        device.Reject = false;
+        device.FailAllWrites = false;
         Assert.Equal("restored", Run("auto").State);
         Assert.True(GpuFanControl.Same(original, device.Current));
     }
