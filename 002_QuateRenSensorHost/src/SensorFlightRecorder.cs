@@ -200,8 +200,8 @@ internal static class SensorFlightRecorderChecks
             for (int i = 0; i < 5; i++) using (SensorFlightRecorder.Start("collector", false, directory)) { }
             // The oldest session, the only one that reached a cycle, is the one dropped.
             Check("history keeps only the newest sessions across restarts",
-                Read()["sessions"]!.AsArray().Count == SensorDiagnosticContract.MaximumSessions &&
-                Read()["sessions"]!.AsArray().All(s => (long?)s!["cycle"] == 0) &&
+                Read()["sessions"]!.AsArray() is { Count: SensorDiagnosticContract.MaximumSessions } sessions &&
+                sessions.All(s => (long?)s!["cycle"] == 0) &&
                 new FileInfo(path).Length <= SensorDiagnosticContract.MaximumBytes);
 
             File.WriteAllText(path, "{ not history");
